@@ -1,0 +1,10 @@
+/// <summary>
+/// Fog-of-war mode choices; Disabled is the zero and default value.
+/// </summary>
+public enum FogOfWarMode
+{
+    Disabled = 0,
+    Enabled = 1,
+    EnabledSelfHealing = 2,
+    Shroud = 3
+}

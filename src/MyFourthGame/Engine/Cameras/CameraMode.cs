@@ -1,0 +1,11 @@
+namespace MyFourthGame.Engine.Cameras
+{
+    /// <summary>
+    /// How the camera returns after being moved away.
+    /// </summary>
+    public enum CameraMode
+    {
+        SnapReturn,
+        SlowReturn
+    }
+}
