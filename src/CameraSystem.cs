@@ -724,7 +724,7 @@ public class CameraSystem
         }
 
         // Mode selection
-        bool snap = Settings.Current.Camera.CameraMode == RtsCameraMode.Snap;
+        bool snap = Settings.Current.Camera.CameraMode == CameraMode.SnapReturn;
         // Snap mode also clears the stored edge-scroll velocity, so no leftover scroll continues
         // afterward.
         if (snap)

@@ -571,9 +571,9 @@ public static class ChunkSystem
         int enemyCount = BotCollectorPool.Count;
         for (int i = 0; i < enemyCount; i++)
         {
-            float vx = MyFourthGame.Game.GameObjects.BotCollectorPool.X[i];
-            float vy = MyFourthGame.Game.GameObjects.BotCollectorPool.Y[i];
-            float vr = MyFourthGame.Game.GameObjects.BotCollectorPool.VisionRadius[i];
+            float vx = BotCollectorPool.X[i];
+            float vy = BotCollectorPool.Y[i];
+            float vr = BotCollectorPool.VisionRadius[i];
 
             StampVisionCircle(vx, vy, vr);
         }

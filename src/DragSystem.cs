@@ -227,7 +227,7 @@ public class DragSystem
         // An empty or negative-size rect flags nothing and skips the chunk lookup.
         if (draggedRect.Width <= 0f || draggedRect.Height <= 0f) return;
 
-        List<ChunkSystem.Chunk> chunks = ChunkSystem.GetChunksOverlappingRect(draggedRect);
+        List<ChunkSystem.Chunk> chunks = ChunkSystem.GetChunksOverlappingRect(draggedRect).ToList();
         for (int c = 0; c < chunks.Count; c++)
         {
             List<int> indices = chunks[c].BotIndices;
@@ -421,7 +421,7 @@ public class DragSystem
 
             if (dropRect.Width > 0f && dropRect.Height > 0f)
             {
-                List<ChunkSystem.Chunk> chunks = ChunkSystem.GetChunksOverlappingRect(dropRect);
+                List<ChunkSystem.Chunk> chunks = ChunkSystem.GetChunksOverlappingRect(dropRect).ToList();
                 for (int c = 0; c < chunks.Count; c++)
                 {
                     List<int> indices = chunks[c].BotIndices;
@@ -556,7 +556,7 @@ public class DragSystem
             return;
 
         // Check bot overlap
-        List<ChunkSystem.Chunk> chunks = ChunkSystem.GetChunksOverlappingRect(draggedRect);
+        List<ChunkSystem.Chunk> chunks = ChunkSystem.GetChunksOverlappingRect(draggedRect).ToList();
 
         // The chunks found for the footprint are reused for both the bot scan and the star scan.
         for (int c = 0; c < chunks.Count; c++)

@@ -6,5 +6,6 @@ public enum FogOfWarMode
     Disabled = 0,
     Enabled = 1,
     EnabledSelfHealing = 2,
-    Shroud = 3
+    Shroud = 3,
+    Off = Disabled
 }

@@ -5,5 +5,8 @@ public enum FogTileState : byte
 {
     Unseen = 0,
     Explored = 1,
-    Visible = 2
+    Visible = 2,
+    Hidden = Unseen,
+    Unexplored = Unseen,
+    Unknown = Unseen
 }

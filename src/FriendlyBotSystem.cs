@@ -6,6 +6,7 @@
  * Core.FriendlyBotsList, frees its pool slot and plays the same sound.
  */
 using MyFourthGame.Engine.Audio;
+using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Game.GameObjects;
 

@@ -13,5 +13,6 @@ public enum HarvesterState : byte
     ReturningToField,
     ReturningToBase,
     SeekingRepairBay,
-    Repairing
+    Repairing,
+    Idle = SeekingStars
 }

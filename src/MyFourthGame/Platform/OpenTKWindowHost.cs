@@ -20,13 +20,11 @@ using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Engine.Rendering.Primitives;
 using MyFourthGame.Engine.Audio;
 using MyFourthGame.Engine.Rendering.OpenGL;
 using MyFourthGame.Engine.Input;
 using MyFourthGame.Game.CollisionSystem;
 using MyFourthGame.Game.GameObjects;
-using MyFourthGame.Game.SaveLoadSystems;
 using MyFourthGame.Engine.Simulation;
 using System.Diagnostics;
 using MyFourthGame.Engine.Configuration;
@@ -456,7 +454,7 @@ namespace MyFourthGame.Platform
             {
                 // While any placement or map tool is active, a left click belongs to that tool:
                 // both systems are marked as consumed and no drag starts.
-                if (PlacementSystem.IsPlacing || MapPlacementSystem.IsPlacing || MapPlacementSystem.CurrentToolMode != MapToolMode.Disabled)
+                if (PlacementSystem.IsPlacing || MapPlacementSystem.IsPlacing || MapPlacementSystem.CurrentToolMode != MapPlacementSystem.MapToolMode.None)
                 {
                     PlacementSystem.ClickConsumedThisFrame = true;
                     MapPlacementSystem.ClickConsumedThisFrame = true;

@@ -320,7 +320,7 @@ public class TerrainSystem
         // The baseline starts as grass at ground level, but _editorBaselineHasMem stays false, so
         // healing ignores it until CommitEditorBaseline or a restore sets the flag.
         byte grassIndex = 0;
-        uint grassColor = TerrainPalette.GetColor((int)grassIndex);
+        uint grassColor = TerrainPalette.GetColor(grassIndex);
 
         for (int i = 0; i < TileCount; i++)
         {

@@ -9,6 +9,10 @@ namespace MyFourthGame.Engine.Cameras
         PlayerMovement,
         Minimap,
         Script,
-        Debug
+        Debug,
+        PlayerEdgeScroll,
+        MouseEdgeScroll,
+        CpuSelection,
+        MouseClicks
     }
 }

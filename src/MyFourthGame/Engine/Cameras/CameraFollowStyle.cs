@@ -9,6 +9,7 @@ namespace MyFourthGame.Engine.Cameras
         DiabloCentered,
         RTSFree,
         RtsFree,
-        LockToTarget
+        LockToTarget,
+        StarCraftOutOfBounds
     }
 }

@@ -6,6 +6,7 @@ namespace MyFourthGame.Engine.Cameras
     public enum CameraMode
     {
         SnapReturn,
-        SlowReturn
+        SlowReturn,
+        FreeRoam
     }
 }

@@ -167,7 +167,7 @@ public static class SettingsLoader
         // 700 world, the shorter side is 40 and half of it is 20, so a configured 30 becomes 20
         // while 2 stays 2. Unlike the numeric clamps, this cap is silent and does not call Fail.
         int safeDeadZone = settings.Gameplay.StarSpawnerDeadZoneTiles;
-        int maxSafeDeadZone = Math.Max(1, Math.Min(settings.Terrain.WorldWidthInTiles, settings.Terrain.WorldHeightInTiles) / 2);
+        int maxSafeDeadZone = System.Math.Max(1, System.Math.Min(settings.Terrain.WorldWidthInTiles, settings.Terrain.WorldHeightInTiles) / 2);
         if (safeDeadZone > maxSafeDeadZone)
             safeDeadZone = maxSafeDeadZone;
         settings.Gameplay.StarSpawnerDeadZoneTiles = safeDeadZone;
@@ -313,7 +313,7 @@ public static class SettingsLoader
         if (value < rule.Minimum || value > rule.Maximum)
         {
             Fail($"Invalid value: [{section}] {key} must be between {SettingsValidation.FormatNumber(rule.Minimum)} and {SettingsValidation.FormatNumber(rule.Maximum)}");
-            return Math.Clamp(value, (int)rule.Minimum, (int)rule.Maximum);
+            return System.Math.Clamp(value, (int)rule.Minimum, (int)rule.Maximum);
         }
 
         return value;
@@ -332,7 +332,7 @@ public static class SettingsLoader
         if (value < rule.Minimum || value > rule.Maximum)
         {
             Fail($"Invalid value: [{section}] {key} must be between {SettingsValidation.FormatNumber(rule.Minimum)} and {SettingsValidation.FormatNumber(rule.Maximum)}");
-            return Math.Clamp(value, (float)rule.Minimum, (float)rule.Maximum);
+            return System.Math.Clamp(value, (float)rule.Minimum, (float)rule.Maximum);
         }
 
         return value;

@@ -9,7 +9,6 @@
 using System;
 using System.Collections.Generic;
 using MyFourthGame.Engine;
-using MyFourthGame.Engine.Fonts;
 using MyFourthGame.Engine.Rendering.OpenGL;
 
 namespace MyFourthGame.Engine.Rendering

@@ -70,5 +70,19 @@ namespace MyFourthGame.Engine.Rendering
 
         // Draw the batches
         void DrawSpriteBatchesInstanced();
+
+        /// <summary>
+        /// Persistent HUD batches stay on the GPU between frames; callers refill them only when
+        /// their content changes.
+        /// </summary>
+        int CreatePersistentHudPrimitiveBatch(int initialCapacity);
+        void UpdatePersistentHudPrimitiveBatch(int batchId, HudPrimitive[] primitives, int count);
+        void DrawPersistentHudPrimitiveBatch(int batchId);
+        int CreatePersistentHudTextBatch(int initialCapacity);
+        void UpdatePersistentHudTextBatch(int batchId, HudTextRun[] textRuns, int runCount);
+        void DrawPersistentHudTextBatch(int batchId);
+        int CreatePersistentHudSpriteBatch(GpuSpriteInstance[] instances);
+        void DrawPersistentHudSpriteBatch(int batchId);
+        void RemovePersistentHudSpriteBatch(int batchId);
     }
 }

@@ -6,7 +6,6 @@
  */
 using System.Drawing;
 using MyFourthGame.Engine.Terrain;
-using Engine.Rendering.OpenGL;
 using MyFourthGame.Engine;
 using MyFourthGame.Engine.Rendering.OpenGL;
 using OpenTK.Mathematics;

@@ -9,7 +9,6 @@ using Engine.Rendering;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering.OpenGL;
 using OpenTK.Graphics.OpenGL4;
-using Sprite = Engine.Rendering.Sprite;
 
 namespace MyFourthGame.Engine.Rendering
 {

@@ -263,7 +263,7 @@ public sealed class PersistentSpriteBuffer : IDisposable
             return false;
         }
 
-        int newCapacity = Math.Max(1, _dynamicCapacity);
+        int newCapacity = System.Math.Max(1, _dynamicCapacity);
         while (newCapacity < requiredCapacity)
         {
             newCapacity *= 2;
@@ -531,7 +531,7 @@ public sealed class PersistentSpriteBuffer : IDisposable
         // with count 5 goes 1, 2, 4, 8. It does not shrink until Dispose empties it.
         if (_denseGpuInstances.Length < count)
         {
-            int newCapacity = Math.Max(1, _denseGpuInstances.Length);
+            int newCapacity = System.Math.Max(1, _denseGpuInstances.Length);
             while (newCapacity < count)
             {
                 newCapacity *= 2;

@@ -160,7 +160,7 @@ public sealed class PersistentWorldLineBuffer : IDisposable
             return;
         }
 
-        int newCapacity = Math.Max(1, _capacity);
+        int newCapacity = System.Math.Max(1, _capacity);
 
         while (newCapacity < requiredCapacity)
         {
@@ -201,7 +201,7 @@ public sealed class PersistentWorldLineBuffer : IDisposable
         }
 
         // Math.Max(1, count) ensures the buffer has storage even when count is zero.
-        EnsureCapacity(Math.Max(1, count));
+        EnsureCapacity(System.Math.Max(1, count));
 
         int writeIndex = 0;
 

@@ -65,7 +65,7 @@ namespace MyFourthGame.Engine.Rendering
 
             // At 32 bits per pixel the rows carry no padding, so a 3 by 2 image gives a stride of
             // 12 and 24 bytes, and the loop steps through whole pixels.
-            int bytes = Math.Abs(data.Stride) * bmp.Height;
+            int bytes = System.Math.Abs(data.Stride) * bmp.Height;
             byte[] pixels = new byte[bytes];
 
             Marshal.Copy(data.Scan0, pixels, 0, bytes);
@@ -135,7 +135,7 @@ namespace MyFourthGame.Engine.Rendering
             Rectangle rect = new Rectangle(0, 0, bmp.Width, bmp.Height);
             BitmapData data = bmp.LockBits(rect, ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-            int bytes = Math.Abs(data.Stride) * bmp.Height;
+            int bytes = System.Math.Abs(data.Stride) * bmp.Height;
             byte[] pixels = new byte[bytes];
 
             Marshal.Copy(data.Scan0, pixels, 0, bytes);

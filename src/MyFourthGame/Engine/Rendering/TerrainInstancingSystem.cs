@@ -161,7 +161,7 @@ namespace MyFourthGame.Engine.Rendering
             int count = terrainSprites.Length;
             // Grid side is ceil(sqrt(count)); for example, 10 tiles gives a 4x4 grid with 6 cells
             // left empty.
-            int tilesPerRow = (int)Math.Ceiling(Math.Sqrt(count));
+            int tilesPerRow = (int)System.Math.Ceiling(System.Math.Sqrt(count));
 
             _terrainAtlasWidth = tilesPerRow * tileSize;
             _terrainAtlasHeight = tilesPerRow * tileSize;
@@ -299,7 +299,7 @@ namespace MyFourthGame.Engine.Rendering
                 return;
 
             // Capacity doubles from its current size; a zero capacity starts at 1.
-            int newCapacity = Math.Max(1, _terrainInstanceCapacity);
+            int newCapacity = System.Math.Max(1, _terrainInstanceCapacity);
             // Double until it fits
             while (newCapacity < requiredCount) newCapacity *= 2;
 
@@ -381,7 +381,7 @@ namespace MyFourthGame.Engine.Rendering
             if (requiredCount <= _terrainInstancesGpu.Length)
                 return;
 
-            int newCapacity = Math.Max(1, _terrainInstancesGpu.Length);
+            int newCapacity = System.Math.Max(1, _terrainInstancesGpu.Length);
             while (newCapacity < requiredCount)
                 newCapacity *= 2;
 

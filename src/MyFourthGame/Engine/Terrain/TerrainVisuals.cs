@@ -1,6 +1,6 @@
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Rendering.OpenGL;
-using static MyFourthGame.Engine.Terrain.TerrainSystem;
+using static MyFourthGame.Terrain.TerrainSystem;
 
 namespace MyFourthGame.Engine.Terrain
 {

@@ -7,7 +7,7 @@
  * ActiveNotificationOwner, imported statically from Global. Hide and ShowLatest compare against
  * that owner to decide whether they may touch the visible message.
  */
-using MyFourthGame.Engine.Main.Core;
+using static MyFourthGame.Engine.Main.Core;
 using MyFourthGame.Engine.Rendering;
 using System.Diagnostics;
 using static MyFourthGame.Engine.Main.Core.Global;

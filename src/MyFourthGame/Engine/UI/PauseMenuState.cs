@@ -1,12 +1,9 @@
-using MyFourthGame.Engine.Assets;
-using MyFourthGame.Engine.Custom_Cursors;
 using MyFourthGame.Engine.Debug;
 using MyFourthGame.Engine.Input;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Game.GameSystems;
-using MyFourthGame.Game.Main;
 using System.Text.Json;
 
 namespace MyFourthGame.Engine.UI
@@ -22,6 +19,9 @@ namespace MyFourthGame.Engine.UI
         Help,
         SaveGame,
         LoadGame,
-        ConfirmQuit
+        ConfirmQuit,
+        ConfirmOverwriteSave,
+        ConfirmDeleteSave,
+        None = Hidden
     }
 }

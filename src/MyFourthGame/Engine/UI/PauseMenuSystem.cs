@@ -11,7 +11,6 @@
 using MyFourthGame.Engine.Input;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Engine.Render;
 using MyFourthGame.Game.GameSystems;
 using MyFourthGame.Game.SaveSystem;
 using OpenTK.Mathematics;

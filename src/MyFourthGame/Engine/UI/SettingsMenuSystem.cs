@@ -18,6 +18,7 @@ using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Game.GameObjects;
 using MyFourthGame.Game.GameSystems;
+using IntRect = MyFourthGame.Engine.Math.IntRect;
 
 namespace MyFourthGame.Engine.UI;
 

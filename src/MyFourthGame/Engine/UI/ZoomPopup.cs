@@ -2,7 +2,7 @@
  * Routes zoom notifications into the shared notification popup system under the Zoom owner. Render
  * accepts its arguments and does nothing.
  */
-using MyFourthGame.Engine.Main.Core;
+using static MyFourthGame.Engine.Main.Core;
 using MyFourthGame.Engine.Rendering;
 
 namespace MyFourthGame.Engine.UI

@@ -1,10 +1,8 @@
 using MyFourthGame.Engine.Configuration;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
-using MyFourthGame.Game.Entities;
 using MyFourthGame.Game.GameObjects;
 using MyFourthGame.Game.GameSystems;
-using MyFourthGame.Game.SpatialSystems;
 using OpenTK.Mathematics;
 using System;
 

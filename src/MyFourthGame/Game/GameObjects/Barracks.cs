@@ -21,8 +21,8 @@ public class Barracks : Building, IRenderable
 
     public Barracks(string uniqueId, bool movable) : base(uniqueId, movable, "Buildings/barracks_01.png")
     {
-        Width  = 150;
-        Height = 150;
+        Entity.Width  = 150;
+        Entity.Height = 150;
     }
 
     /// <summary>

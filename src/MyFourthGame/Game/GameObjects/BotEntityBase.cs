@@ -7,6 +7,7 @@ using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Game.GameObjects;
 using MyFourthGame.Game.GameSystems;
+using Rendering = MyFourthGame.Engine.Rendering;
 
 namespace MyFourthGame.Game.GameObjects
 {

@@ -4,7 +4,6 @@
  * width but only 65 percent of the height, so a 200-high yard collides over 130 units. It draws
  * itself only while it is the ghost held by PlacementSystem, tinted half transparent.
  */
-using MyFourthGame.Engine.Modules;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Game.GameSystems;

@@ -6,6 +6,7 @@ namespace MyFourthGame.Game.GameObjects
     public enum Faction : byte
     {
         Friendly,
-        Hostile
+        Hostile,
+        Player = Friendly
     }
 }

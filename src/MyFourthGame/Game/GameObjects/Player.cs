@@ -15,7 +15,7 @@ using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Game.CollisionSystem;
 using MyFourthGame.Game.GameSystems;
 using MyFourthGame.Engine.Input;
-using MyFourthGame.Game.MapGeneration;
+using Rendering = MyFourthGame.Engine.Rendering;
 
 namespace MyFourthGame.Game.GameObjects
 {

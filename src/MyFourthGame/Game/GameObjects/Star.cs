@@ -5,6 +5,7 @@
  */
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
+using Rendering = MyFourthGame.Engine.Rendering;
 
 namespace MyFourthGame.Game.GameObjects
 {

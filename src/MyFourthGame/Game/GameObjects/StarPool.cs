@@ -12,7 +12,7 @@ using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Rendering.OpenGL;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Game.Graphics;
+using IntRect = MyFourthGame.Engine.Rendering.IntRect;
 
 namespace MyFourthGame.Game.GameObjects
 {
@@ -693,7 +693,7 @@ namespace MyFourthGame.Game.GameObjects
         private static void RebuildWorldRegistrations()
         {
             Engine.Simulation.SpatialGrid.ClearStars();
-            Game.GameObjects.ChunkSystem.ClearStars();
+            ChunkSystem.ClearStars();
 
             for (int i = 0; i < Capacity; i++)
             {
@@ -709,7 +709,7 @@ namespace MyFourthGame.Game.GameObjects
                     position.X,
                     position.Y);
 
-                Game.GameObjects.ChunkSystem.RegisterStar(
+                ChunkSystem.RegisterStar(
                     i,
                     position.X,
                     position.Y);

@@ -8,7 +8,6 @@ using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Rendering.OpenGL;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Engine.Core;
 using MyFourthGame.Game.GameSystems;
 
 namespace MyFourthGame.Game.GameObjects

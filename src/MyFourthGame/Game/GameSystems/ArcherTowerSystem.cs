@@ -3,9 +3,7 @@ using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Configuration;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
-using MyFourthGame.Game.Entities;
 using MyFourthGame.Game.GameObjects;
-using MyFourthGame.Game.SpatialSystems;
 
 namespace MyFourthGame.Game.GameSystems;
 

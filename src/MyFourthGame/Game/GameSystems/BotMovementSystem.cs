@@ -2,13 +2,10 @@
  * Runs the shared collector movement for the Hostile faction, passing Friendly as the second
  * faction, and cancels that faction's harvest return journeys on request.
  */
-using MyFourthGame.Engine.Collision;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Engine.Pathfinding;
 using MyFourthGame.Game.GameObjects;
 using MyFourthGame.Game;
-using MyFourthGame.Game.GameObjects.Effects;
 
 namespace MyFourthGame.Game.GameSystems
 {

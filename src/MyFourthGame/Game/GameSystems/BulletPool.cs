@@ -1,10 +1,8 @@
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Configuration;
-using MyFourthGame.Game.Entities;
 using MyFourthGame.Game.GameObjects;
 using MyFourthGame.Game.GameSystems;
-using MyFourthGame.Game.SpatialSystems;
 using System;
 
 namespace MyFourthGame.Game.GameSystems;

@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Game.CollisionSystem;
 using MyFourthGame.Game.GameObjects;
-using MyFourthGame.Game.Managers;
 
 namespace MyFourthGame.Game.GameSystems
 {

@@ -2,7 +2,6 @@
  * Runs the shared collector movement update for the friendly side, with Hostile as the opposing
  * side, and cancels harvest return journeys for the friendly side only.
  */
-using MyFourthGame.Engine.GameObject;
 
 namespace MyFourthGame.Game.GameSystems;
 

@@ -7,7 +7,6 @@
  * destroys overlapping buildings and walls, then resets the tile and marks its chunk and the
  * minimap dirty.
  */
-using MyFourthGame.Engine.GameObject;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Terrain;

@@ -7,7 +7,6 @@
  * dirty. All state is static and shared by every caller.
  */
 using System.Collections.Generic;
-using MyFourthGame.Engine.GameObject;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Rendering;
 using MyFourthGame.Engine.Terrain;

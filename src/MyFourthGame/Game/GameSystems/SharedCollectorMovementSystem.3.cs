@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Engine.World;
 using MyFourthGame.Game;
 using MyFourthGame.Game.GameObjects;
 using MyFourthGame.Game.CollisionSystem;
-using MyFourthGame.Game.View;
-using MyFourthGame.Level_4_Project.GameSystems;
 
 namespace MyFourthGame.Game.GameSystems
 {
@@ -332,7 +329,7 @@ namespace MyFourthGame.Game.GameSystems
                     // tick.
                     if (newHp <= 0f)
                     {
-                        StarSystem.CaptureStarByIndex(data.Faction == BotFaction.LevelX ? "FriendlyBot" : "Bot", harvestIndex);
+                        StarSystem.CaptureStarByIndex(data.Faction == Faction.Friendly ? "FriendlyBot" : "Bot", harvestIndex);
                         data.IsHarvesting[i] = false;
                         data.HarvestStarIndex[i] = -1;
                         data.HasTarget[i] = false;

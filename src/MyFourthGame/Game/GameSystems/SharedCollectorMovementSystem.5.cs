@@ -16,6 +16,7 @@ using MyFourthGame.Game.GameObjects;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using PathfindingLevel = MyFourthGame.Engine.Main.Core.PathfindingLevel;
 
 namespace MyFourthGame.Game.GameSystems
 {

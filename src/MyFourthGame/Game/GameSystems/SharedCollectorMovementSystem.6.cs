@@ -17,6 +17,8 @@ namespace MyFourthGame.Game.GameSystems
 {
     public static partial class SharedCollectorMovementSystem
     {
+        private const int TWENTY_FOUR_WAY_DIRECTION_COUNT = 24;
+
         // Returns true when the live queue ticket is the authoritative priority holder
         // for the building it currently wants. Queue tickets continue to come from
         // BuildingQueue.cs; this only keeps a valid loop released-for-blockage pathfinder

@@ -11,8 +11,6 @@
 using System;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Engine.Math;
-using MyFourthGame.Engine.Maps;
-using MyFourthGame.Game.Ai;
 using MyFourthGame.Game.CollisionSystem;
 
 namespace MyFourthGame.Game.GameSystems;
@@ -1473,7 +1471,7 @@ public static partial class SharedCollectorMovementSystem
     {
         // The faction field alone picks the setting, so every non-player faction shares the AI
         // level.
-        return data.Faction == FactionId.Player
+        return data.Faction == MyFourthGame.Game.GameObjects.Faction.Player
             ? MyFourthGame.Engine.Main.Core.PlayerPathfindingLevel
             : MyFourthGame.Engine.Main.Core.AiPathfindingLevel;
     }

@@ -11,16 +11,6 @@
 using System;
 using System.Collections.Generic;
 using MyFourthGame.Engine.Configuration;
-using MyFourthGame.Engine.Configuration.Entities;
-using MyFourthGame.Game.Actors.Player;
-using MyFourthGame.Game.Actors.Traffic;
-using MyFourthGame.Game.Actors.Workers;
-using MyFourthGame.Game.Core.Entities;
-using MyFourthGame.Game.Environment.Terrain;
-using MyFourthGame.Game.Entities;
-using MyFourthGame.Game.Movement;
-using MyFourthGame.Game.Navigation;
-using MyFourthGame.Game.Refinery;
 using OpenTK.Mathematics;
 
 namespace MyFourthGame.Game.GameSystems;
@@ -729,7 +719,8 @@ public static partial class SharedCollectorMovementSystem
         StartBlocked,
         Update,
         Blocked,
-        StartRefinery
+        StartRefinery,
+        None
     }
 
     /// <summary>
@@ -753,7 +744,9 @@ public static partial class SharedCollectorMovementSystem
         Moving,
         Turning,
         Arrived,
-        Blocked
+        Blocked,
+        InProgress = Moving,
+        Progressed = Moving
     }
 
     /// <summary>

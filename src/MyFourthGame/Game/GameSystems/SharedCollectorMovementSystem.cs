@@ -439,7 +439,7 @@ namespace MyFourthGame.Game.GameSystems
                     // The chunk lookup uses the position already corrected by buildings and
                     // mountains. A wall index outside WallsList, or a null wall, is skipped
                     // instead of failing.
-                    var staticWallChunks = MyFourthGame.Game.CollisionSystem.CollisionSystem.GetBotNeighborChunks(staticSafeX, staticSafeY);
+                    var staticWallChunks = MyFourthGame.Game.CollisionSystem.CollisionSystem.GetBotNeighborChunks(staticSafeX, staticSafeY).ToList();
 
                     for (int chunkResultIndex = 0; chunkResultIndex < staticWallChunks.Count; chunkResultIndex++)
                     {

@@ -818,7 +818,7 @@ public static class WorldObjectSaveSystem
             if(!building.IsDestroyed)
             {
                 GameSystems.BuildingPurposeIndex.Register(building);
-                Engine.Spatial.ChunkSystem.RegisterBuilding(
+                ChunkSystem.RegisterBuilding(
                     building.StructureId,
                     building.WorldPosition.X,
                     building.WorldPosition.Y
@@ -888,7 +888,7 @@ public static class WorldObjectSaveSystem
             // chunk grid.
             if(!wall.IsDestroyed)
             {
-                Engine.Spatial.ChunkSystem.RegisterWall(
+                ChunkSystem.RegisterWall(
                     wall.StructureId,
                     wall.WorldPosition.X,
                     wall.WorldPosition.Y
@@ -947,8 +947,8 @@ public static class WorldObjectSaveSystem
 
         GameSystems.BuildingPurposeIndex.Clear();
 
-        Engine.Spatial.ChunkSystem.ClearBuildings();
-        Engine.Spatial.ChunkSystem.ClearWalls();
+        ChunkSystem.ClearBuildings();
+        ChunkSystem.ClearWalls();
 
         Engine.Rendering.StructureGpuChangeTracker.RequestFullReset();
     }

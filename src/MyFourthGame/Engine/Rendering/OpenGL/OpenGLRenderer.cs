@@ -12,15 +12,12 @@
 using System;
 using System.Collections.Generic;
 using OpenTK.Graphics.OpenGL4;
-using MyFourthGame.Engine.Graphics;
 using MyFourthGame.Engine.Cameras;
 using MyFourthGame.Engine.Configuration;
 using MyFourthGame.Engine.Math;
 using MyFourthGame.Engine.Main;
 using MyFourthGame.Game.GameObjects;
-using MyFourthGame.Game.GameLogic;
 using MyFourthGame.Game.GameSystems;
-using EngineColor = MyFourthGame.Engine.Graphics.Color;
 using EngineVector3 = MyFourthGame.Engine.Math.Vector3;
 
 namespace MyFourthGame.Engine.Rendering.OpenGL
