@@ -1,3 +1,4 @@
+using MyFourthGame.Engine.Main;
 using MyFourthGame.Platform; // OpenTKWindowHost lives here
 
 namespace MyFourthGame
@@ -9,6 +10,9 @@ namespace MyFourthGame
         /// </summary>
         static void Main()
         {
+            // The window is built from the display settings, so they are loaded first.
+            Core.LoadSettings();
+
             // Start the window + game
             OpenTKWindowHost.RunWindow();
         }
