@@ -4,9 +4,10 @@
  * default set, and CreateDefaults only returns a new one. Dump walks the groups in a fixed order
  * that differs from the property order and writes INI-style text: a bracketed section header, one
  * "Name = value" line per setting and a blank line between sections. Values use default string
- * formatting, so enums print as their names, bools as True or False and floats in the current
- * culture.
+ * formatting, so enums print as their names, bools as True or False and floats in the invariant
+ * culture, whatever the machine's culture.
  */
+using System.Globalization;
 using System.Text;
 
 namespace MyFourthGame.Engine.Configuration
@@ -45,6 +46,8 @@ namespace MyFourthGame.Engine.Configuration
         public string Dump()
         {
             StringBuilder sb = new();
+            CultureInfo callerCulture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
 
             sb.AppendLine("[Display]");
             sb.AppendLine($"MenuTheme = {Display.MenuTheme}");
@@ -55,8 +58,6 @@ namespace MyFourthGame.Engine.Configuration
             sb.AppendLine();
 
             sb.AppendLine("[Graphics]");
-            // Floats format with the current culture, so 1.4 prints as "1,4" where the comma is
-            // the decimal separator.
             sb.AppendLine($"PostFxBrightness = {Graphics.PostFxBrightness}");
             sb.AppendLine($"MinimapBrightnessBoost = {Graphics.MinimapBrightnessBoost}");
             sb.AppendLine($"MinimapUpdateRate = {Graphics.MinimapUpdateRate}");
@@ -156,6 +157,7 @@ namespace MyFourthGame.Engine.Configuration
             sb.AppendLine($"ToggleFPS = {KeyBindings.ToggleFPS}");
             sb.AppendLine($"PauseGame = {KeyBindings.PauseGame}");
 
+            CultureInfo.CurrentCulture = callerCulture;
             return sb.ToString();
         }
     }

@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 
 namespace MyFourthGame.Engine.Configuration;
@@ -95,8 +96,7 @@ public class IniFile
 
     public float GetFloat(string section, string key, float defaultValue = 0f)
     {
-        // Parsing uses the current culture.
-        return float.TryParse(Get(section, key, defaultValue.ToString()), out float result) ? result : defaultValue;
+        return float.TryParse(Get(section, key, defaultValue.ToString(CultureInfo.InvariantCulture)), NumberStyles.Float, CultureInfo.InvariantCulture, out float result) ? result : defaultValue;
     }
 
     public int GetInt(string section, string key, int defaultValue = 0)
