@@ -31,6 +31,16 @@ public sealed class GameHarness : IDisposable
         StepUntil(() => Core.Phase == Core.GamePhase.Running);
     }
 
+    /// <summary>
+    /// A fresh match, started the way the pause menu's New Game starts one.
+    /// </summary>
+    public void NewMatch()
+    {
+        Core.NewGameRequested = true;
+        StepUntil(() => !Core.NewGameRequested && Core.Phase == Core.GamePhase.Running);
+        Step();
+    }
+
     public void Step(int frames = 1)
     {
         for (int i = 0; i < frames; i++)
