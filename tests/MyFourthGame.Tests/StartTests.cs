@@ -26,6 +26,9 @@ public class StartTests(GameHarness game)
         Assert.IsType<OpenGLRenderer>(Core.Renderer);
         Assert.NotNull(Core.Terrain);
         Assert.NotNull(Core.FogOfWar);
+        // The settings start the camera in RTS free roam, where it stays put while the tank is
+        // on screen; F5 makes it follow the tank, F6 puts the setting's style back.
+        game.Press(Keys.F5);
         float startX = Core.Player1.WorldPosition.X;
         float cameraStartX = Core.Camera.Position.X;
 
@@ -33,6 +36,7 @@ public class StartTests(GameHarness game)
         game.Step(30);
         game.KeyUp(Keys.D);
         game.Step();
+        game.Press(Keys.F6);
 
         Assert.True(Core.Player1.WorldPosition.X > startX + 10f);
         Assert.True(Core.Camera.Position.X > cameraStartX);

@@ -252,7 +252,8 @@ namespace MyFourthGame.Engine.Main
 
         /// <summary>
         /// Called from the window's OnLoad, before any sprite or GL object exists: starts the job
-        /// workers, audio and the frame clock.
+        /// workers, audio and the frame clock, and gives the camera its saved follow style and
+        /// edge-scroll priority.
         /// </summary>
         public static void InitTime()
         {
@@ -262,6 +263,9 @@ namespace MyFourthGame.Engine.Main
             JobSystem.Initialize(System.Math.Max(1, Environment.ProcessorCount - 1));
             SoundManager.SetMasterVolume(Settings.Current.Audio.MasterVolume);
             SoundManager.Warmup();
+            // The settings menu hands these two to the live camera state when they change.
+            CameraSystem.Instance.State.FollowStyle = Settings.Current.Camera.CameraFollow;
+            CameraSystem.Instance.State.Priority = Settings.Current.Camera.CameraPriority;
 
             _lastTickTimestamp = Stopwatch.GetTimestamp();
             _lastRenderTimestamp = _lastTickTimestamp;
