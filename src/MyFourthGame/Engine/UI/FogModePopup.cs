@@ -20,12 +20,13 @@ namespace MyFourthGame.Engine.UI
         /// </summary>
         public static void Show(string message)
         {
-            MyFourthGame.Engine.Main.Core.ActiveNotificationOwner =
-                MyFourthGame.Engine.Main.Core.NotificationOwner.FogMode;
+            // Hide ZoomPopup so it cannot draw behind or overlap this text. It hides only while
+            // Zoom still owns the slot, so this comes before FOW takes it.
+            ZoomPopup.Hide();
 
             // FOW owns the shared notification slot.
-            // Hide ZoomPopup so it cannot draw behind or overlap this text.
-            ZoomPopup.Hide();
+            MyFourthGame.Engine.Main.Core.ActiveNotificationOwner =
+                MyFourthGame.Engine.Main.Core.NotificationOwner.FogMode;
 
             _text = message;
             _startTimestamp = Stopwatch.GetTimestamp();
