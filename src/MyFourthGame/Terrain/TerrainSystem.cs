@@ -1530,11 +1530,12 @@ public class TerrainSystem
     }
 
     /// <summary>Sparse editor-only overwrite without gameplay damage rings / healing schedules.</summary>
-    public void RestoreEditorTileState(int x, int y, byte paletteIndex, byte popInAlpha, bool permanent)
+    public void RestoreEditorTileState(int x, int y, byte paletteIndex, byte popInAlpha, bool permanent, byte elevation)
     {
-        // Changes the surface, fade and permanence only; elevation is left untouched.
+        // Changes the surface, elevation, fade and permanence.
         int idx = Index(x, y);
         if (idx < 0) return;
+        _aboveGroundElevation[idx] = elevation;
         _topPaletteIndex[idx] = paletteIndex;
         _topColor[idx] = TerrainPalette.GetColor(paletteIndex);
         _terrainType[idx] = MapPaletteIndexToTerrainType(paletteIndex);

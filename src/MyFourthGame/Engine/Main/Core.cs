@@ -794,7 +794,9 @@ namespace MyFourthGame.Engine.Main
             }
             else if (IsMapEditorActive)
             {
-                MapPlacementSystem.Update();
+                // A brush held over the editor bar would paint the world tile under it.
+                if (!IsMouseOverHud())
+                    MapPlacementSystem.Update();
                 if (leftPressed)
                     MapPlacementSystem.HandleClick(MouseButton.Left);
                 else if (rightPressed)

@@ -27,6 +27,7 @@ public static class MapEditorUndoSystem
         public byte Palette;
         public byte PopInAlpha;
         public bool Permanent;
+        public byte Elevation;
         public AboveTileType AboveType;
         public bool OverlayImpassable;
     }
@@ -84,6 +85,7 @@ public static class MapEditorUndoSystem
             Palette = Core.Terrain.GetTopPaletteIndex(x, y),
             PopInAlpha = Core.Terrain.GetPopInAlpha(x, y),
             Permanent = Core.Terrain.IsTilePermanent(x, y),
+            Elevation = Core.Terrain.GetAboveGroundElevation(x, y),
             AboveType = Core.AboveTerrain.GetTypeAt(x, y),
             OverlayImpassable = TerrainCollision.GetOverlayImpassable(x, y),
         });
@@ -197,7 +199,7 @@ public static class MapEditorUndoSystem
             }
         }
 
-        // Restore captured tiles as well (palette, popIn, permanence).
+        // Restore captured tiles as well (palette, elevation, popIn, permanence).
         foreach (TileSnapshot tileSnapshot in action.Tiles.Values)
         {
             Core.Terrain.RestoreEditorTileState(
@@ -205,7 +207,8 @@ public static class MapEditorUndoSystem
                 tileSnapshot.Y,
                 tileSnapshot.Palette,
                 tileSnapshot.PopInAlpha,
-                tileSnapshot.Permanent);
+                tileSnapshot.Permanent,
+                tileSnapshot.Elevation);
             Core.AboveTerrain.SetTypeAt(
                 tileSnapshot.X,
                 tileSnapshot.Y,
