@@ -658,41 +658,26 @@ namespace MyFourthGame.Engine.Rendering
         }
 
         /// <summary>
-        /// Drop every cache built for the previous world (called when a game is loaded or started).
-        /// The chunk render targets are released and the dirty grid discarded, so the next Prepare
-        /// rebuilds both at the new world's size even when the chunk count and scale happen to
-        /// match. The refresh timer restarts. LastRenderBounds is screen layout, not world state,
-        /// and is left as it is. Must run on the thread that owns the GL context.
+        /// Drop the chunk render targets built for the previous world (called when a game is
+        /// loaded). Their GL objects are released, and the next Prepare creates and redraws the
+        /// chunks for the new world. Must run on the thread that owns the GL context.
         /// </summary>
         public static void ResetForNewGame()
         {
             if (_miniChunks != null)
             {
-                for (int cy = 0; cy < _miniChunks.GetLength(1); cy++)
+                foreach (MiniMapChunk chunk in _miniChunks)
                 {
-                    for (int cx = 0; cx < _miniChunks.GetLength(0); cx++)
+                    if (chunk.Exists && chunk.Target is OpenGLRenderTarget glTarget)
                     {
-                        // Only GL targets own GPU objects; anything else is simply dropped.
-                        if (_miniChunks[cx, cy].Exists && _miniChunks[cx, cy].Target is OpenGLRenderTarget glTarget)
-                        {
-                            GL.DeleteFramebuffer(glTarget.FboId);
-                            GL.DeleteTexture(glTarget.TextureId);
-                        }
+                        GL.DeleteFramebuffer(glTarget.FboId);
+                        GL.DeleteTexture(glTarget.TextureId);
                     }
                 }
             }
 
-            // Render skips the chunk loop while _miniChunks is null, and Prepare recreates the
-            // chunks because the null grid fails its reuse check.
             _miniChunks = null;
-            _fogDirtyChunks = null;
-            _chunksX = 0;
-            _chunksY = 0;
-            _lastScale = -1f;
-            _lastTilePixelSize = -1;
-            _lastMiniSize = -1;
             _terrainDirty = true;
-            _refreshTimer = 0.0;
         }
 
         /// <summary>

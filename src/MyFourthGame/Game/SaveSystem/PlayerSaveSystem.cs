@@ -28,9 +28,6 @@ namespace MyFourthGame.Game.SaveSystem
         /// </summary>
         public static PlayerSaveData Capture(Player player)
         {
-            if (player == null)
-                throw new ArgumentNullException(nameof(player));
-
             Player.PersistenceState state = player.CapturePersistenceState();
 
             return new PlayerSaveData
@@ -134,9 +131,6 @@ namespace MyFourthGame.Game.SaveSystem
         /// </summary>
         public static void Restore(Player player, PlayerSaveData saveData)
         {
-            if (player == null)
-                throw new ArgumentNullException(nameof(player));
-
             ValidateRestoreData(saveData);
 
             player.RestorePersistenceState(new Player.PersistenceState(

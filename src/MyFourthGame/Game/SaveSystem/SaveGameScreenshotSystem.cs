@@ -19,9 +19,7 @@ using GLPixelFormat = OpenTK.Graphics.OpenGL4.PixelFormat;
 namespace MyFourthGame.Game.SaveSystem
 {
     /// <summary>
-    /// RequestCapture may be called from the update side and CaptureIfRequested from the render
-    /// side, so the two shared fields are volatile. The capture itself must run on the thread that
-    /// owns the GL context.
+    /// The capture must run on the thread that owns the GL context.
     /// </summary>
     public static class SaveGameScreenshotSystem
     {
@@ -34,9 +32,9 @@ namespace MyFourthGame.Game.SaveSystem
 
         private const int PreviewHeight = 225;
 
-        private static volatile bool captureRequested;
+        private static bool captureRequested;
 
-        private static volatile byte[] pendingScreenshotPng = Array.Empty<byte>();
+        private static byte[] pendingScreenshotPng = Array.Empty<byte>();
 
         /// <summary>
         /// PNG bytes of the latest capture; empty until a capture after the last RequestCapture has
@@ -67,33 +65,20 @@ namespace MyFourthGame.Game.SaveSystem
         /// <summary>
         /// Called by the render loop every frame, after the game screen and before the pause-menu
         /// overlay are drawn; it does nothing unless a capture was requested. width and height are
-        /// the framebuffer size in pixels, which can differ from the window size on high-DPI
-        /// screens. A zero size (a minimized window) keeps the request for a later frame. A failed
-        /// capture is logged and not retried, and leaves no picture, so the save is then refused
-        /// with a message instead of being written without a preview.
+        /// the framebuffer size in pixels.
         /// </summary>
         public static void CaptureIfRequested(int width, int height)
         {
             if (!captureRequested)
                 return;
 
-            if (width <= 0 || height <= 0)
-                return;
-
             captureRequested = false;
 
-            try
-            {
-                byte[] rgba = new byte[checked(width * height * 4)];
-                GL.ReadPixels(0, 0, width, height, GLPixelFormat.Rgba, PixelType.UnsignedByte, rgba);
+            byte[] rgba = new byte[width * height * 4];
+            GL.ReadPixels(0, 0, width, height, GLPixelFormat.Rgba, PixelType.UnsignedByte, rgba);
 
-                byte[] previewBgra = BuildPreviewPixels(rgba, width, height);
-                pendingScreenshotPng = EncodePng(previewBgra, PreviewWidth, PreviewHeight);
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("SAVE GAME SCREENSHOT FAILED: " + ex);
-            }
+            byte[] previewBgra = BuildPreviewPixels(rgba, width, height);
+            pendingScreenshotPng = EncodePng(previewBgra, PreviewWidth, PreviewHeight);
         }
 
         /// <summary>
@@ -114,9 +99,6 @@ namespace MyFourthGame.Game.SaveSystem
                 cropHeight = height;
                 cropWidth = (int)((long)height * PreviewWidth / PreviewHeight);
             }
-
-            cropWidth = System.Math.Clamp(cropWidth, 1, width);
-            cropHeight = System.Math.Clamp(cropHeight, 1, height);
 
             int cropX = (width - cropWidth) / 2;
             int cropY = (height - cropHeight) / 2;
