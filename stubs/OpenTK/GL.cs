@@ -110,26 +110,21 @@ public static unsafe class GL
     // size is in bytes, as in OpenTK; a null array allocates without uploading.
     public static void BufferData<T>(BufferTarget target, int size, T[]? data, BufferUsageHint usage) where T : struct
     {
-        fixed (byte* p = Bytes(MemoryMarshal.AsBytes(data.AsSpan()), size, data == null))
+        fixed (byte* p = MemoryMarshal.AsBytes(data.AsSpan()))
             Api.BufferData((GLEnum)target, (nuint)size, p, (GLEnum)usage);
     }
 
     public static void BufferSubData<T>(BufferTarget target, IntPtr offset, int size, T[] data) where T : struct
     {
-        fixed (byte* p = Bytes(MemoryMarshal.AsBytes(data.AsSpan()), size, false))
+        fixed (byte* p = MemoryMarshal.AsBytes(data.AsSpan()))
             Api.BufferSubData((GLEnum)target, offset, (nuint)size, p);
     }
 
     public static void BufferSubData<T>(BufferTarget target, IntPtr offset, int size, ref T data) where T : struct
     {
-        fixed (byte* p = Bytes(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref data, 1)), size, false))
+        fixed (byte* p = MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref data, 1)))
             Api.BufferSubData((GLEnum)target, offset, (nuint)size, p);
     }
-
-    // Refuses a byte count larger than the managed data, which GL would otherwise read past.
-    private static Span<byte> Bytes(Span<byte> bytes, int size, bool allocateOnly) =>
-        allocateOnly || (uint)size <= (uint)bytes.Length ? bytes
-            : throw new ArgumentOutOfRangeException(nameof(size), $"{size} bytes requested, the data holds {bytes.Length}.");
 
     public static void VertexAttribPointer(int index, int size, VertexAttribPointerType type, bool normalized, int stride, int offset) =>
         Api.VertexAttribPointer((uint)index, size, (GLEnum)type, normalized, (uint)stride, (void*)offset);
@@ -158,23 +153,17 @@ public static unsafe class GL
         Api.TexSubImage2D((GLEnum)target, level, xOffset, yOffset, (uint)width, (uint)height,
             (GLEnum)format, (GLEnum)type, (void*)pixels);
 
-    // Reads a block of the bound read framebuffer into data, rows bottom-up, padded to GL's default
-    // PackAlignment of 4 (no padding for Rgba/UnsignedByte).
+    // Reads a block of the bound read framebuffer into data, rows bottom-up.
     public static void ReadPixels(int x, int y, int width, int height, PixelFormat format, PixelType type, byte[] data)
     {
-        int row = width * (format == PixelFormat.Red ? 1 : 4), need = height <= 0 ? 0 : ((row + 3) & ~3) * (height - 1) + row;
-        if (data.Length < need) throw new ArgumentException($"ReadPixels needs {need} bytes, the array holds {data.Length}.", nameof(data));
         fixed (byte* p = data)
             Api.ReadPixels(x, y, (uint)width, (uint)height, (GLEnum)format, (GLEnum)type, p);
     }
 
     // Framebuffers and renderbuffers
     public static int GenFramebuffer() => (int)Api.GenFramebuffer();
-    public static void GenFramebuffers(int n, out int framebuffers)
-    {
-        if (n != 1) throw new ArgumentOutOfRangeException(nameof(n), "Only one framebuffer can be generated into an out int.");
-        framebuffers = (int)Api.GenFramebuffer();
-    }
+    // The game asks for one framebuffer at a time.
+    public static void GenFramebuffers(int n, out int framebuffers) => framebuffers = (int)Api.GenFramebuffer();
     public static void BindFramebuffer(FramebufferTarget target, int framebuffer) => Api.BindFramebuffer((GLEnum)target, (uint)framebuffer);
     public static void DeleteFramebuffer(int framebuffer) => Api.DeleteFramebuffer((uint)framebuffer);
     public static void FramebufferTexture2D(FramebufferTarget target, FramebufferAttachment attachment, TextureTarget texTarget, int texture, int level) =>

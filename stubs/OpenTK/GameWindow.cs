@@ -28,7 +28,6 @@ public unsafe class GameWindow : IDisposable
     public double UpdateFrequency { get; set; }
     public Vector2i ClientSize => _clientSize;
     public MouseState MouseState { get; } = new();
-    public bool IsFocused { get; private set; }
     /// <summary>True once Close() was called or the window's close flag is set (e.g. the user closed it).</summary>
     public bool IsExiting => _closeRequested || _handle == IntPtr.Zero || Glfw.glfwWindowShouldClose(_handle) != 0;
 
@@ -43,8 +42,6 @@ public unsafe class GameWindow : IDisposable
     public event Action<MouseButtonEventArgs>? MouseUp;
     public event Action<MouseMoveEventArgs>? MouseMove;
     public event Action<MouseWheelEventArgs>? MouseWheel;
-    public event Action? MouseEnter;
-    public event Action? MouseLeave;
     public event Action<FocusedChangedEventArgs>? FocusedChanged;
     public event Action<KeyboardKeyEventArgs>? KeyDown;
     public event Action<KeyboardKeyEventArgs>? KeyUp;
@@ -102,11 +99,9 @@ public unsafe class GameWindow : IDisposable
         Glfw.glfwGetCursorPos(_handle, out double cx, out double cy);
         MouseState.X = (float)cx;
         MouseState.Y = (float)cy;
-        IsFocused = Glfw.glfwGetWindowAttrib(_handle, Glfw.Focused) != 0;
 
         Glfw.glfwSetMouseButtonCallback(_handle, &OnMouseButtonCallback);
         Glfw.glfwSetCursorPosCallback(_handle, &OnCursorPosCallback);
-        Glfw.glfwSetCursorEnterCallback(_handle, &OnCursorEnterCallback);
         Glfw.glfwSetScrollCallback(_handle, &OnScrollCallback);
         Glfw.glfwSetKeyCallback(_handle, &OnKeyCallback);
         Glfw.glfwSetCharCallback(_handle, &OnCharCallback);
@@ -192,8 +187,6 @@ public unsafe class GameWindow : IDisposable
             for (int i = 0; i < images.Length; i++)
             {
                 Image img = images[i];
-                if (img.Data.Length < img.Width * img.Height * 4)
-                    throw new ArgumentException($"Icon image {i} needs {img.Width * img.Height * 4} RGBA bytes, has {img.Data.Length}.");
                 pins[i] = GCHandle.Alloc(img.Data, GCHandleType.Pinned);
                 native[i] = new GlfwImage { Width = img.Width, Height = img.Height, Pixels = (byte*)pins[i].AddrOfPinnedObject() };
             }
@@ -242,10 +235,6 @@ public unsafe class GameWindow : IDisposable
         });
 
     [UnmanagedCallersOnly]
-    private static void OnCursorEnterCallback(IntPtr handle, int entered) =>
-        Dispatch(handle, entered != 0, static (w, inside) => (inside ? w.MouseEnter : w.MouseLeave)?.Invoke());
-
-    [UnmanagedCallersOnly]
     private static void OnScrollCallback(IntPtr handle, double dx, double dy) =>
         Dispatch(handle, new MouseWheelEventArgs((float)dx, (float)dy), static (w, e) => w.MouseWheel?.Invoke(e));
 
@@ -263,11 +252,7 @@ public unsafe class GameWindow : IDisposable
 
     [UnmanagedCallersOnly]
     private static void OnFocusCallback(IntPtr handle, int focused) =>
-        Dispatch(handle, focused != 0, static (w, f) =>
-        {
-            w.IsFocused = f;
-            w.FocusedChanged?.Invoke(new FocusedChangedEventArgs(f));
-        });
+        Dispatch(handle, focused != 0, static (w, f) => w.FocusedChanged?.Invoke(new FocusedChangedEventArgs(f)));
 
     [UnmanagedCallersOnly]
     private static void OnSizeCallback(IntPtr handle, int width, int height) =>

@@ -71,19 +71,15 @@ namespace OpenTK.Windowing.Desktop
         [DllImport(Lib)] public static extern void glfwShowWindow(IntPtr window);
         [DllImport(Lib)] public static extern void glfwFocusWindow(IntPtr window);
         [DllImport(Lib)] public static extern void glfwIconifyWindow(IntPtr window);
-        [DllImport(Lib)] public static extern int glfwGetWindowAttrib(IntPtr window, int attrib);
         [DllImport(Lib)] public static extern void glfwSetWindowIcon(IntPtr window, int count, GlfwImage* images);
         [DllImport(Lib)] public static extern void glfwGetCursorPos(IntPtr window, out double x, out double y);
         [DllImport(Lib)] public static extern IntPtr* glfwGetMonitors(out int count);
         [DllImport(Lib)] public static extern IntPtr glfwGetPrimaryMonitor();
         [DllImport(Lib)] public static extern GlfwVidMode* glfwGetVideoMode(IntPtr monitor);
         [DllImport(Lib)] public static extern void glfwGetMonitorPos(IntPtr monitor, out int x, out int y);
-        [DllImport(Lib)] public static extern void glfwGetMonitorWorkarea(IntPtr monitor, out int x, out int y, out int w, out int h);
-        [DllImport(Lib)] public static extern IntPtr glfwGetMonitorName(IntPtr monitor);
 
         [DllImport(Lib)] public static extern IntPtr glfwSetMouseButtonCallback(IntPtr w, delegate* unmanaged<IntPtr, int, int, int, void> cb);
         [DllImport(Lib)] public static extern IntPtr glfwSetCursorPosCallback(IntPtr w, delegate* unmanaged<IntPtr, double, double, void> cb);
-        [DllImport(Lib)] public static extern IntPtr glfwSetCursorEnterCallback(IntPtr w, delegate* unmanaged<IntPtr, int, void> cb);
         [DllImport(Lib)] public static extern IntPtr glfwSetScrollCallback(IntPtr w, delegate* unmanaged<IntPtr, double, double, void> cb);
         [DllImport(Lib)] public static extern IntPtr glfwSetKeyCallback(IntPtr w, delegate* unmanaged<IntPtr, int, int, int, int, void> cb);
         [DllImport(Lib)] public static extern IntPtr glfwSetCharCallback(IntPtr w, delegate* unmanaged<IntPtr, uint, void> cb);

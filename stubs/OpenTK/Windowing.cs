@@ -107,13 +107,10 @@ namespace OpenTK.Windowing.Desktop
     }
 
     /// <summary>ClientArea is the monitor's rectangle in screen coordinates (position + current video
-    /// mode); WorkArea excludes panels/taskbars where the desktop reports them.</summary>
-    public sealed class MonitorInfo(IntPtr handle, string name, Box2i clientArea, Box2i workArea)
+    /// mode).</summary>
+    public sealed class MonitorInfo(Box2i clientArea)
     {
-        public IntPtr Handle { get; } = handle;
-        public string Name { get; } = name;
         public Box2i ClientArea { get; } = clientArea;
-        public Box2i WorkArea { get; } = workArea;
     }
 
     public static unsafe class Monitors
@@ -130,9 +127,7 @@ namespace OpenTK.Windowing.Desktop
                 Glfw.glfwGetMonitorPos(m, out int x, out int y);
                 GlfwVidMode* mode = Glfw.glfwGetVideoMode(m);
                 int w = mode != null ? mode->Width : 0, h = mode != null ? mode->Height : 0;
-                Glfw.glfwGetMonitorWorkarea(m, out int wx, out int wy, out int ww, out int wh);
-                string name = System.Runtime.InteropServices.Marshal.PtrToStringUTF8(Glfw.glfwGetMonitorName(m)) ?? "";
-                result.Add(new MonitorInfo(m, name, new Box2i(x, y, x + w, y + h), new Box2i(wx, wy, wx + ww, wy + wh)));
+                result.Add(new MonitorInfo(new Box2i(x, y, x + w, y + h)));
             }
             return result;
         }
