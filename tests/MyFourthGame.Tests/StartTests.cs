@@ -29,10 +29,13 @@ public class StartTests(GameHarness game)
         float startX = Core.Player1.WorldPosition.X;
         float cameraStartX = Core.Camera.Position.X;
 
+        // The match starts in the settings' RTS free camera; F5 makes the camera follow the tank.
+        game.Press(Keys.F5);
         game.KeyDown(Keys.D);
         game.Step(30);
         game.KeyUp(Keys.D);
         game.Step();
+        game.Press(Keys.F6);
 
         Assert.True(Core.Player1.WorldPosition.X > startX + 10f);
         Assert.True(Core.Camera.Position.X > cameraStartX);

@@ -594,6 +594,10 @@ namespace MyFourthGame.Engine.Main
 
             CameraSystem.Instance.ResetTransient();
             CameraSystem.Instance.State.Reset();
+            // The match starts in the follow style and edge-scroll priority the settings menu
+            // shows; F5/F6 then change only this match's style.
+            CameraSystem.Instance.State.FollowStyle = Settings.Current.Camera.CameraFollow;
+            CameraSystem.Instance.State.Priority = Settings.Current.Camera.CameraPriority;
             Camera.SetZoom(1f);
             Camera.Velocity = Vector3.Zero;
             // Centred the way camera follow centres: on the player's position point.
@@ -627,10 +631,18 @@ namespace MyFourthGame.Engine.Main
             if (InputManager.WasBindingJustPressed(keys.ToggleMapEditor))
                 ToggleMapEditor();
 
+            // As in the settings menu, a new follow style also drops the lock a minimap jump or
+            // pan left, which only RTS free roam would release.
             if (InputManager.WasBindingJustPressed(keys.CameraModeCentered))
+            {
                 CameraSystem.Instance.State.FollowStyle = CameraFollowStyle.DiabloCentered;
+                CameraSystem.Instance.State.RtsMinimapLock = false;
+            }
             if (InputManager.WasBindingJustPressed(keys.CameraModeFreeRoam))
+            {
                 CameraSystem.Instance.State.FollowStyle = CameraFollowStyle.RTSFree;
+                CameraSystem.Instance.State.RtsMinimapLock = false;
+            }
 
             FogOfWarMode fogMode = Settings.Current.FogOfWar.FogMode;
             if (InputManager.WasBindingJustPressed(keys.FogCycle))
@@ -773,14 +785,18 @@ namespace MyFourthGame.Engine.Main
         }
 
         /// <summary>
-        /// Routes this tick's fresh presses: a press on the HUD or minimap belongs to the HUD,
-        /// then the placement or editor tools see the click, and whatever nothing consumed reaches
-        /// the world.
+        /// Routes this tick's fresh presses: a left press on the pathfinding popup's OK button
+        /// closes it and goes no further, a press on the HUD or minimap belongs to the HUD, then
+        /// the placement or editor tools see the click, and whatever nothing consumed reaches the
+        /// world.
         /// </summary>
         private static void HandleMouseInput()
         {
             bool leftPressed = InputManager.WasMouseJustPressed(MouseButton.Left);
             bool rightPressed = InputManager.WasMouseJustPressed(MouseButton.Right);
+            if (leftPressed && PathfindingUnlockPopup.HandleClick(
+                    (int)InputManager.MousePosition.X, (int)InputManager.MousePosition.Y))
+                return;
             bool hudPress = (leftPressed || rightPressed) && IsMouseOverHud();
 
             if (hudPress && IsMapEditorActive)
@@ -1004,6 +1020,7 @@ namespace MyFourthGame.Engine.Main
 
             FogModePopup.Render(gl, width, height, deltaTime);
             NotificationPopupSystem.Render(gl, width, height, deltaTime);
+            PathfindingUnlockPopup.Render(gl, width, height, deltaTime);
             UpdateFpsText(deltaTime);
             if (_showFps)
                 gl.DrawText(_fpsText, 10, 10, FpsTextColor);
