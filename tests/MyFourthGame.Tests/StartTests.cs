@@ -32,8 +32,6 @@ public class StartTests(GameHarness game)
         float startX = Core.Player1.WorldPosition.X;
         float cameraStartX = Core.Camera.Position.X;
 
-        // The match starts in the settings' RTS free camera; F5 makes the camera follow the tank.
-        game.Press(Keys.F5);
         game.KeyDown(Keys.D);
         game.Step(30);
         game.KeyUp(Keys.D);

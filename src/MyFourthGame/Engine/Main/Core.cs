@@ -263,9 +263,6 @@ namespace MyFourthGame.Engine.Main
             JobSystem.Initialize(System.Math.Max(1, Environment.ProcessorCount - 1));
             SoundManager.SetMasterVolume(Settings.Current.Audio.MasterVolume);
             SoundManager.Warmup();
-            // The settings menu hands these two to the live camera state when they change.
-            CameraSystem.Instance.State.FollowStyle = Settings.Current.Camera.CameraFollow;
-            CameraSystem.Instance.State.Priority = Settings.Current.Camera.CameraPriority;
 
             _lastTickTimestamp = Stopwatch.GetTimestamp();
             _lastRenderTimestamp = _lastTickTimestamp;
