@@ -1021,13 +1021,14 @@ namespace MyFourthGame.Engine.Main
             RenderMinimap(gl, deltaTime);
             SaveGameScreenshotSystem.CaptureIfRequested(width, height);
 
-            FogModePopup.Render(gl, width, height, deltaTime);
-            NotificationPopupSystem.Render(gl, width, height, deltaTime);
-            PathfindingUnlockPopup.Render(gl, width, height, deltaTime);
             UpdateFpsText(deltaTime);
             if (_showFps)
                 gl.DrawText(_fpsText, 10, 10, FpsTextColor);
             PauseMenuRenderer.Render(gl, width, height);
+            // Notices such as "Game Loaded" are raised while the menu is open and show over it.
+            FogModePopup.Render(gl, width, height, deltaTime);
+            NotificationPopupSystem.Render(gl, width, height, deltaTime);
+            PathfindingUnlockPopup.Render(gl, width, height, deltaTime);
         }
 
         /// <summary>
