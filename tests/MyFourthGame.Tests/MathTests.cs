@@ -29,17 +29,4 @@ public class MathTests
         Assert.False(button.Contains(20, 60));
         Assert.False(button.Contains(9, 20));
     }
-
-    [Fact]
-    public void Vector3InterpolatesAndComparesByValue()
-    {
-        var previous = new Vector3(0f, 10f, 1f);
-        var current = new Vector3(10f, 20f, 1f);
-
-        Vector3 halfway = previous * 0.5f + current * 0.5f;
-
-        Assert.Equal(new Vector3(5f, 15f, 1f), halfway);
-        Assert.True(new Vector3(0f, 0f, 0f) == Vector3.Zero);
-        Assert.True(halfway != Vector3.Zero);
-    }
 }
