@@ -43,8 +43,8 @@ public class Building : IDraggable, IPlaceable
         new Vector3(WorldPosition.X + Width * 0.5f, WorldPosition.Y + Height * 0.5f, 0f);
 
     /// <summary>
-    /// Clamped at 0. Every assignment that yields 0 calls OnDestroyed again, so setting Health
-    /// after destruction repeats the unregistering.
+    /// Clamped at 0. Only the first assignment that yields 0 calls OnDestroyed; later ones do not
+    /// repeat the unregistering.
     /// </summary>
     public int Health
     {
@@ -52,7 +52,7 @@ public class Building : IDraggable, IPlaceable
         set
         {
             hitpoints = System.Math.Max(value, 0);
-            if (hitpoints == 0)
+            if (hitpoints == 0 && !IsDestroyed)
             {
                 OnDestroyed();
             }
