@@ -162,11 +162,12 @@ public class CameraSystem
         // --- MINIMAP OFFSET DRAG OVERRIDE ---
         if (pendingMinimapOffset.X != 0 || pendingMinimapOffset.Y != 0)
         {
-            // A drag is applied on its own. The return skips follow, edge scroll and the intent
-            // pipeline for this frame.
+            // A drag is applied on its own, from the jump target set above in this frame if any.
+            // The return skips follow, edge scroll and the intent pipeline for this frame.
+            Vector3 basePos = currentIntent.HardSet ? currentIntent.HardSetPosition : Camera.Position;
             Vector3 dragged = new Vector3(
-                Camera.Position.X + pendingMinimapOffset.X,
-                Camera.Position.Y + pendingMinimapOffset.Y,
+                basePos.X + pendingMinimapOffset.X,
+                basePos.Y + pendingMinimapOffset.Y,
                 0f);
             Camera.Position = ClampPosition(dragged, viewportSize);
             pendingMinimapOffset = Vector3.Zero;

@@ -292,8 +292,10 @@ public class CameraSystem
         if (pendingMinimapOffset.X != 0 || pendingMinimapOffset.Y != 0)
         {
             // Compute target by adding the pending screen-space delta to the CURRENT camera
-            // position. Clear the pending once consumed so the delta doesn't accumulate.
-            var target = new Vector3(Camera.Position.X + pendingMinimapOffset.X, Camera.Position.Y + pendingMinimapOffset.Y, 0f);
+            // position, or to the jump target set above in this frame. Clear the pending once
+            // consumed so the delta doesn't accumulate.
+            var basePos = currentIntent.HardSet ? currentIntent.HardSetPosition : Camera.Position;
+            var target = new Vector3(basePos.X + pendingMinimapOffset.X, basePos.Y + pendingMinimapOffset.Y, 0f);
             Camera.Position = ClampPosition(target, viewportSize);
             pendingMinimapOffset = Vector3.Zero;
 
