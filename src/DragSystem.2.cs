@@ -317,7 +317,8 @@ public class DragSystem
     }
 
     /// <summary>
-    /// Sets IsPlacementValid only when every check passes; any early return leaves it false. Bot
+    /// Targets that are neither building nor wall are always valid; for structures IsPlacementValid
+    /// is set only when every check passes and any early return leaves it false. Bot
     /// overlap does not fail placement, a star overlap does.
     /// </summary>
     private void RecomputeDragPlacementValidity(IDraggable dragged)
@@ -358,6 +359,7 @@ public class DragSystem
         }
         else
         {
+            IsPlacementValid = true;
             return;
         }
 
