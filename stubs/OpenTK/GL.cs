@@ -16,7 +16,7 @@ public enum EnableCap { DepthTest = 0x0B71, Blend = 0x0BE2 }
 public enum FramebufferTarget { Framebuffer = 0x8D40 }
 public enum FramebufferAttachment { ColorAttachment0 = 0x8CE0, DepthAttachment = 0x8D00 }
 public enum FramebufferErrorCode { FramebufferComplete = 0x8CD5 }
-public enum GetPName { VertexArrayBinding = 0x85B5, CurrentProgram = 0x8B8D, FramebufferBinding = 0x8CA6 }
+public enum GetPName { Viewport = 0x0BA2, VertexArrayBinding = 0x85B5, CurrentProgram = 0x8B8D, FramebufferBinding = 0x8CA6 }
 public enum PixelInternalFormat { Rgba = 0x1908, Rgba8 = 0x8058, R8 = 0x8229 }
 public enum PixelFormat { Red = 0x1903, Rgba = 0x1908 }
 public enum PixelType { UnsignedByte = 0x1401 }
@@ -24,6 +24,8 @@ public enum PixelStoreParameter { UnpackAlignment = 0x0CF5 }
 public enum PrimitiveType { Triangles = 0x0004 }
 public enum RenderbufferTarget { Renderbuffer = 0x8D41 }
 public enum RenderbufferStorage { DepthComponent24 = 0x81A6 }
+public enum ShaderParameter { CompileStatus = 0x8B81 }
+public enum GetProgramParameterName { LinkStatus = 0x8B82 }
 public enum ShaderType { FragmentShader = 0x8B30, VertexShader = 0x8B31 }
 public enum StringName { Vendor = 0x1F00, Renderer = 0x1F01, Version = 0x1F02, ShadingLanguageVersion = 0x8B8C }
 public enum TextureTarget { Texture2D = 0x0DE1 }
@@ -67,6 +69,10 @@ public static unsafe class GL
 
     // Queries
     public static int GetInteger(GetPName pname) => Api.GetInteger((GLEnum)pname);
+    public static void GetInteger(GetPName pname, int[] data)
+    {
+        fixed (int* p = data) Api.GetInteger((GLEnum)pname, p);
+    }
     public static string GetString(StringName name) => Api.GetStringS((GLEnum)name);
     public static FramebufferErrorCode CheckFramebufferStatus(FramebufferTarget target) =>
         (FramebufferErrorCode)Api.CheckFramebufferStatus((GLEnum)target);
@@ -77,17 +83,22 @@ public static unsafe class GL
     public static int CreateShader(ShaderType type) => (int)Api.CreateShader((GLEnum)type);
     public static void ShaderSource(int shader, string source) => Api.ShaderSource((uint)shader, source);
     public static void CompileShader(int shader) => Api.CompileShader((uint)shader);
+    public static void GetShader(int shader, ShaderParameter pname, out int value) => Api.GetShader((uint)shader, (GLEnum)pname, out value);
+    public static string GetShaderInfoLog(int shader) => Api.GetShaderInfoLog((uint)shader);
     public static void DeleteShader(int shader) => Api.DeleteShader((uint)shader);
     public static int CreateProgram() => (int)Api.CreateProgram();
     public static void AttachShader(int program, int shader) => Api.AttachShader((uint)program, (uint)shader);
     public static void DetachShader(int program, int shader) => Api.DetachShader((uint)program, (uint)shader);
     public static void LinkProgram(int program) => Api.LinkProgram((uint)program);
+    public static void GetProgram(int program, GetProgramParameterName pname, out int value) => Api.GetProgram((uint)program, (GLEnum)pname, out value);
+    public static string GetProgramInfoLog(int program) => Api.GetProgramInfoLog((uint)program);
     public static void ValidateProgram(int program) => Api.ValidateProgram((uint)program);
     public static void DeleteProgram(int program) => Api.DeleteProgram((uint)program);
     public static void UseProgram(int program) => Api.UseProgram((uint)program);
     public static void UseProgram(uint program) => Api.UseProgram(program);
     public static void Uniform1(int location, int value) => Api.Uniform1(location, value);
     public static void Uniform1(int location, float value) => Api.Uniform1(location, value);
+    public static void Uniform2(int location, float x, float y) => Api.Uniform2(location, x, y);
     public static void Uniform4(int location, float x, float y, float z, float w) => Api.Uniform4(location, x, y, z, w);
     public static void UniformMatrix4(int location, int count, bool transpose, float[] value)
     {

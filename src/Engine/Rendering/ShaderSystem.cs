@@ -1,3 +1,4 @@
+using System;
 using OpenTK.Graphics.OpenGL4;
 
 namespace Engine.Rendering
@@ -68,23 +69,32 @@ namespace Engine.Rendering
         public int FogMaskFlipY;
 
         /// <summary>
-        /// Compiles and links one program. No compile or link status is read, so a broken source
-        /// still returns a program id and its uniform lookups yield -1.
+        /// Compiles and links one program. A compile or link failure throws with the driver's
+        /// info log instead of returning a program id.
         /// </summary>
         public uint CreateProgram(string vertexSource, string fragmentSource)
         {
             int vertexShader = GL.CreateShader(ShaderType.VertexShader);
             GL.ShaderSource(vertexShader, vertexSource);
             GL.CompileShader(vertexShader);
+            GL.GetShader(vertexShader, ShaderParameter.CompileStatus, out int vertexStatus);
+            if (vertexStatus == 0)
+                throw new InvalidOperationException("Vertex shader compile failed: " + GL.GetShaderInfoLog(vertexShader));
 
             int fragmentShader = GL.CreateShader(ShaderType.FragmentShader);
             GL.ShaderSource(fragmentShader, fragmentSource);
             GL.CompileShader(fragmentShader);
+            GL.GetShader(fragmentShader, ShaderParameter.CompileStatus, out int fragmentStatus);
+            if (fragmentStatus == 0)
+                throw new InvalidOperationException("Fragment shader compile failed: " + GL.GetShaderInfoLog(fragmentShader));
 
             int program = GL.CreateProgram();
             GL.AttachShader(program, vertexShader);
             GL.AttachShader(program, fragmentShader);
             GL.LinkProgram(program);
+            GL.GetProgram(program, GetProgramParameterName.LinkStatus, out int linkStatus);
+            if (linkStatus == 0)
+                throw new InvalidOperationException("Program link failed: " + GL.GetProgramInfoLog(program));
 
             // Deleting after linking only flags the shaders; the driver frees them once the
             // program lets go of them, and the linked program keeps working.
@@ -245,8 +255,8 @@ void main()
             GL.UseProgram((int)ScreenProgram);
             GL.Uniform1(UTexture, 0);
 
-            // SCREEN_WIDTH and SCREEN_HEIGHT are neither defined nor declared in this source, so
-            // the vertex stage only compiles if they are supplied some other way. The mapping
+            // The screen size comes from uScreenSize, set below from the viewport current at
+            // startup. The mapping
             // sends pixel (0,0) to the top-left, with y growing downward: on an 800x600 screen,
             // pixel (400,150) gives NDC (0, 0.5).
             UiProgram = CreateProgram(
@@ -256,6 +266,7 @@ layout(location = 0) in vec2 aPos;
 layout(location = 1) in vec2 aUV;
 
 uniform vec4 uRect;
+uniform vec2 uScreenSize;
 uniform vec4 uUVRect;
 
 out vec2 vUV;
@@ -264,8 +275,8 @@ void main()
 {
     vec2 pos = uRect.xy + aPos * uRect.zw;
 
-    float ndcX = 2.0 * pos.x / SCREEN_WIDTH - 1.0;
-    float ndcY = 1.0 - 2.0 * pos.y / SCREEN_HEIGHT;
+    float ndcX = 2.0 * pos.x / uScreenSize.x - 1.0;
+    float ndcY = 1.0 - 2.0 * pos.y / uScreenSize.y;
 
     gl_Position = vec4(ndcX, ndcY, 0.0, 1.0);
 
@@ -295,6 +306,10 @@ void main()
             UiUVRect = GL.GetUniformLocation((int)UiProgram, "uUVRect");
             UiColor = GL.GetUniformLocation((int)UiProgram, "uColor");
             UiUseTexture = GL.GetUniformLocation((int)UiProgram, "uUseTexture");
+            GL.UseProgram((int)UiProgram);
+            int[] viewport = new int[4];
+            GL.GetInteger(GetPName.Viewport, viewport);
+            GL.Uniform2(GL.GetUniformLocation((int)UiProgram, "uScreenSize"), (float)viewport[2], (float)viewport[3]);
 
             // Instanced sprites. Per instance, iUVRect holds corners (u0,v0,u1,v1), not origin and
             // size, unlike uUVRect in the non-instanced programs.
