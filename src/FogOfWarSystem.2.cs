@@ -124,7 +124,9 @@ public class FogOfWarSystem
         _healHead = 0;
         _healTail = 0;
         
-        if (!_fogBuffersInitialized)
+        if (!_fogBuffersInitialized ||
+            _alphaBaseWorld.GetLength(0) != _height ||
+            _alphaBaseWorld.GetLength(1) != _width)
         {
             _alphaBaseWorld = new byte[_height, _width];
             _alphaTempWorld = new byte[_height, _width];
@@ -681,7 +683,7 @@ public class FogOfWarSystem
         // the old position is dropped to Explored, then tiles still in range are promoted again
         // later in this update. Tiles lit by buildings or friendly units are skipped so they don't
         // flicker.
-        if (playerTileChanged)
+        if (playerTileChanged && mode != FogOfWarMode.Shroud)
         {
             // The box reaches two tiles past the mask radius as a margin around the old circle.
             // For example, a radius of 7 tiles with the old tile at (40, 40) gives x and y from 31

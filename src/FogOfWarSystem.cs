@@ -677,8 +677,9 @@ public void UpdateVisibility(FogOfWarMode mode, MyFourthGame.Engine.Math.Vector3
             playerMoved = true;
         }
 
-        // Demote when the Explorer leaves a tile outside building and friendly-unit protection.
-        if (playerMoved)
+        // Demote when the Explorer leaves a tile outside building and friendly-unit protection;
+        // Shroud keeps what the player has seen visible.
+        if (playerMoved && mode != FogOfWarMode.Shroud)
         {
             // Scans the square around the old tile out to the mask radius plus two tiles. Every
             // Visible tile there that no building or friendly unit owns is demoted, including
