@@ -13,6 +13,7 @@ public static class JobSystem
     private static SemaphoreSlim _jobSemaphore;
     private static int _pendingJobs = 0;
     private static ManualResetEventSlim _allJobsDone;
+    private static readonly object _doneLock = new object();
     private static volatile bool _running = false;
 
     [ThreadStatic]
@@ -79,7 +80,7 @@ public static class JobSystem
                 {
                     if (Interlocked.Decrement(ref _pendingJobs) == 0)
                     {
-                        _allJobsDone.Set();
+                        lock (_doneLock) { if (Volatile.Read(ref _pendingJobs) == 0) _allJobsDone.Set(); }
                     }
                 }
             }
@@ -123,7 +124,7 @@ public static class JobSystem
     {
         // The count rises before enqueueing so a worker cannot finish the job and drop the count
         // below zero.
-        Interlocked.Increment(ref _pendingJobs);
+        lock (_doneLock) { if (Interlocked.Increment(ref _pendingJobs) == 1) _allJobsDone.Reset(); }
         _jobQueue.Enqueue(job);
         _jobSemaphore.Release();
     }

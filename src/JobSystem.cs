@@ -26,6 +26,7 @@ public static class JobSystem
     /// worker that brings the count to zero sets it again.
     /// </summary>
     private static ManualResetEventSlim _allJobsDone;
+    private static readonly object _doneLock = new object();
 
     private static volatile bool _running;
     /// <summary>
@@ -81,7 +82,7 @@ public static class JobSystem
                     // The decrement sits in finally, so a throwing job still counts as finished
                     // even though its exception propagates out of the worker loop.
                     if (Interlocked.Decrement(ref _pendingJobs) == 0)
-                        _allJobsDone.Set();
+                        lock (_doneLock) { if (Volatile.Read(ref _pendingJobs) == 0) _allJobsDone.Set(); }
                 }
             }
         }
@@ -123,7 +124,7 @@ public static class JobSystem
     {
         // Counting before enqueueing means a worker never decrements for a job that has not yet
         // been counted, so the count cannot reach zero early.
-        Interlocked.Increment(ref _pendingJobs);
+        lock (_doneLock) { if (Interlocked.Increment(ref _pendingJobs) == 1) _allJobsDone.Reset(); }
         _jobQueue.Enqueue(job);
         _jobSemaphore.Release();
     }
