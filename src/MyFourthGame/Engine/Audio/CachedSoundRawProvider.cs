@@ -36,10 +36,10 @@ namespace MyFourthGame.Engine.Audio
                 left *= volume;
                 right *= volume;
 
-                // Example: pan 0.5 gives left gain 0.5 and right gain 1.5, so the louder side is
-                // boosted above unity.
-                float gainLeft = 1.0f - pan;   // pan = 0 → full volume
-                float gainRight = 1.0f + pan;
+                // Example: pan 0.5 gives left gain 0.5 and right gain 1.0, so the louder side stays
+                // at unity.
+                float gainLeft = Math.Min(1.0f, 1.0f - pan);   // pan = 0 → full volume
+                float gainRight = Math.Min(1.0f, 1.0f + pan);
 
                 buffer[offset + i]     = left * gainLeft;
                 buffer[offset + i + 1] = right * gainRight;

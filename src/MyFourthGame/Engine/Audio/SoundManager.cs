@@ -452,7 +452,7 @@ namespace MyFourthGame.Engine.Audio
         {
             this.sound = sound;
             this.volume = volume;
-            // Clamping keeps each pan multiplier between 0 and 2.
+            // Clamping keeps each pan multiplier between 0 and 1.
             this.pan = System.Math.Clamp(pan, -1f, 1f);
         }
 
@@ -486,10 +486,10 @@ namespace MyFourthGame.Engine.Audio
 
                 // Apply balanced pan, centered at zero: left channel is reduced when panning right,
                 // right channel is reduced when panning left.
-                float leftPanMultiplier = 1 - pan;
-                // Example: pan 0.5 gives left times 0.5 and right times 1.5; pan -1 doubles the
+                float leftPanMultiplier = System.Math.Min(1f, 1 - pan);
+                // Example: pan 0.5 gives left times 0.5 and right times 1; pan -1 keeps the
                 // left channel and silences the right; pan 0 leaves both at the plain volume.
-                float rightPanMultiplier = 1 + pan;
+                float rightPanMultiplier = System.Math.Min(1f, 1 + pan);
 
                 // Write processed samples into output buffer
                 buffer[offset + i] = left * leftPanMultiplier;
