@@ -148,7 +148,10 @@ namespace MyFourthGame.Engine.Audio
             // Each play gets its own provider over the shared sample array, so the same sound can
             // overlap itself.
             var provider = new CachedSoundSampleProvider(sound, volume, pan);
-            mixer.AddMixerInput(provider);
+            ISampleProvider input = provider;
+            if (input.WaveFormat.Channels == 1)
+                input = new MonoToStereoSampleProvider(input);
+            mixer.AddMixerInput(input);
         }
 
         /// <summary>
