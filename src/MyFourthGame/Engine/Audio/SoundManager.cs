@@ -356,22 +356,24 @@ namespace MyFourthGame.Engine.Audio
             // declaration closes the file when the constructor ends, and a file that cannot be
             // opened or decoded throws to the caller.
             using var audioFileReader = new AudioFileReader(audioFileName);
+            // Mono files are widened to stereo so the stereo mixer accepts them.
+            ISampleProvider reader = audioFileReader.WaveFormat.Channels == 1 ? new MonoToStereoSampleProvider(audioFileReader) : audioFileReader;
 
             // Store the audio format descriptor
-            WaveFormat = audioFileReader.WaveFormat;
+            WaveFormat = reader.WaveFormat;
 
             // Create a list to accumulate float sample data, estimated initial size
             var allSamples = new List<float>((int)(audioFileReader.Length / sizeof(float)));
 
             // Temporary buffer for reading audio data in chunks
-            float[] buffer = new float[audioFileReader.WaveFormat.SampleRate * audioFileReader.WaveFormat.Channels];
+            float[] buffer = new float[reader.WaveFormat.SampleRate * reader.WaveFormat.Channels];
 
             // Each read asks for one second of interleaved samples, SampleRate times Channels,
             // which is 88200 floats for 44.1 kHz stereo; the loop ends when Read returns zero.
             int samplesRead;
 
             // Read the entire audio file into memory in chunks
-            while ((samplesRead = audioFileReader.Read(buffer, 0, buffer.Length)) > 0)
+            while ((samplesRead = reader.Read(buffer, 0, buffer.Length)) > 0)
             {
                 // Append read samples to the list
                 allSamples.AddRange(buffer.AsSpan(0, samplesRead).ToArray());
@@ -473,6 +475,7 @@ namespace MyFourthGame.Engine.Audio
         {
             // Determine how many samples to read, limited by remaining sample buffer
             int availableSamples = (int)System.Math.Min(sound.AudioData.Length - position, count);
+            availableSamples -= availableSamples % 2;
 
             // Samples are taken as interleaved left and right pairs, two at a time.
             for (int i = 0; i < availableSamples; i += 2) // Iterate stereo pairs: left + right
