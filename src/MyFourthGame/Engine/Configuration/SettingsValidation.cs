@@ -256,7 +256,15 @@ public static class SettingsValidation
         {
             // One decimal with halves rounded away from zero, and the format drops a trailing
             // zero: 1.25 gives "1.3" and 2.0 gives "2".
-            value = MathF.Round(value, 1, MidpointRounding.AwayFromZero);
+            // A value in range that one decimal would push below the minimum keeps two decimals.
+            float rounded = MathF.Round(value, 1, MidpointRounding.AwayFromZero);
+            if (TryGetNumericRule(section, key, out NumericRule rule) && value >= rule.Minimum && rounded < rule.Minimum)
+            {
+                value = MathF.Round(value, 2, MidpointRounding.AwayFromZero);
+                return value.ToString("0.##", CultureInfo.InvariantCulture);
+            }
+
+            value = rounded;
             return value.ToString("0.#", CultureInfo.InvariantCulture);
         }
 

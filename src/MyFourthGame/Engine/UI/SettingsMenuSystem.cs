@@ -1553,10 +1553,10 @@ public static class SettingsMenuSystem
         if (TryNumericClick(SettingControlId.TerrainHealInterval, mouseX, mouseY, out direction))
         {
             // The heal interval is a double: it steps by 0.1 between 0.01 and 600, and the setter
-            // rounds the stored value to one decimal.
+            // rounds the stored value to two decimals.
             return ChangeDouble("Terrain", "HealSecondsPerLayer", Settings.Current.Terrain.HealSecondsPerLayer,
                 direction, 0.1, 0.01, 600.0,
-                value => Settings.Current.Terrain.HealSecondsPerLayer = System.Math.Round(value, 1, MidpointRounding.AwayFromZero));
+                value => Settings.Current.Terrain.HealSecondsPerLayer = System.Math.Round(value, 2, MidpointRounding.AwayFromZero));
         }
 
         if (TryNumericClick(SettingControlId.AboveGroundSlowdown, mouseX, mouseY, out direction))
