@@ -371,6 +371,7 @@ namespace MyFourthGame.Engine.Input
             _scrollDeltaFrame = 0;
 
             // DRAGGING
+            IsDragging = false;
             Core.DragSystem.EndDrag();
             Core.DragSystem.ResetClickConsumed();
 

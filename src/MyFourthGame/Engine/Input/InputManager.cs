@@ -367,6 +367,7 @@ namespace MyFourthGame.Engine.Input
             // Also calls EndDrag and ResetClickConsumed on Core.DragSystem and sets the camera
             // edge owner to None, so Core.DragSystem and CameraSystem.Instance must exist when
             // this runs.
+            IsDragging = false;
             MyFourthGame.Engine.Main.Core.DragSystem.EndDrag();
             MyFourthGame.Engine.Main.Core.DragSystem.ResetClickConsumed();
             CameraSystem.Instance.State.CurrentOwner =
