@@ -30,7 +30,8 @@ namespace MyFourthGame.Engine.Rendering
                 g.DrawString(ch.ToString(), monospacedFont, Brushes.White, rect);
             }
 
-            _ = Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
+            string? directory = Path.GetDirectoryName(outputPath);
+            if (!string.IsNullOrEmpty(directory)) _ = Directory.CreateDirectory(directory);
             bmp.Save(outputPath, ImageFormat.Png);
         }
     }
