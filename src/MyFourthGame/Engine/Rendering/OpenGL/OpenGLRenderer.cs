@@ -795,6 +795,21 @@ namespace MyFourthGame.Engine.Rendering.OpenGL
 		    foreach (PersistentWorldLineBuffer batch in _persistentWorldLineBatches.Values)
 		        batch.Dispose();
 		    _persistentWorldLineBatches.Clear();
+
+		    GL.DeleteVertexArray((int)_spriteInstanceVao);
+		    GL.DeleteBuffer((int)_spriteInstanceVbo);
+		    GL.DeleteVertexArray((int)_minimapQuadVao);
+		    GL.DeleteBuffer((int)_minimapQuadVbo);
+		    GL.DeleteVertexArray((int)_screenVao);
+		    GL.DeleteBuffer((int)_screenVbo);
+		    GL.DeleteTexture((int)_whiteTextureId);
+		    _spriteInstanceVao = 0;
+		    _spriteInstanceVbo = 0;
+		    _minimapQuadVao = 0;
+		    _minimapQuadVbo = 0;
+		    _screenVao = 0;
+		    _screenVbo = 0;
+		    _whiteTextureId = 0;
 		}
 
 		public void EndFrame()
