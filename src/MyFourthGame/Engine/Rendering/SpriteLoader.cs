@@ -114,6 +114,7 @@ namespace MyFourthGame.Engine.Rendering
 		
 		        sprite.PixelData = null;
 		        sprite.HasPixelData = false;
+		        sprite.Bitmap?.Dispose();
 		    }
 		
 		    SpriteRegistry.Clear();
