@@ -22,6 +22,7 @@ namespace MyFourthGame.Engine.Rendering
         private const int TerrainInstanceStride = 64;
         private uint _terrainInstanceVao;
         private uint _terrainInstanceVbo;
+        private uint _terrainQuadVbo;
         private uint _terrainInstancedProgram;
         private int _terrainInstancedProjLoc;
         private int _terrainInstancedViewLoc;
@@ -50,7 +51,7 @@ namespace MyFourthGame.Engine.Rendering
 
         /// <summary>
         /// Sets up the VAO with a shared quad and a per-instance attribute layout. The quad VBO is
-        /// created anew on each call.
+        /// created on the first call and reused afterwards.
         /// </summary>
         public void InitializeGL()
         {
@@ -62,7 +63,9 @@ namespace MyFourthGame.Engine.Rendering
             GL.BindVertexArray((int)_terrainInstanceVao);
 
             // Quad geometry: unit quad (0..1, 0..1)
-            uint quadVbo = (uint)GL.GenBuffer();
+            if (_terrainQuadVbo == 0)
+                _terrainQuadVbo = (uint)GL.GenBuffer();
+            uint quadVbo = _terrainQuadVbo;
             GL.BindBuffer(BufferTarget.ArrayBuffer, (int)quadVbo);
             // Each vertex is position xy plus texcoord xy, forming two triangles that cover the
             // 0..1 square.
