@@ -46,9 +46,9 @@ namespace MyFourthGame.Engine.Terrain
 
         public bool IsBlockedAtWorld(float worldX, float worldY)
         {
-            // Casting truncates toward zero, so -0.5 tiles becomes 0 and passes the bounds check.
-            int tx = (int)(worldX / TileSize);
-            int ty = (int)(worldY / TileSize);
+            // The division is floored, so -0.5 tiles becomes -1 and fails the bounds check.
+            int tx = (int)global::System.Math.Floor(worldX / TileSize);
+            int ty = (int)global::System.Math.Floor(worldY / TileSize);
 
             // Unlike GetTypeAt, a point off the map counts as not blocked here.
             if (tx < 0 || ty < 0 || tx >= Width || ty >= Height)

@@ -82,10 +82,10 @@ namespace MyFourthGame.Engine.Terrain
 
         public bool IsBlockedAtWorld(float worldX, float worldY)
         {
-            // The cast truncates toward zero, so with TileSize 32 a worldX of -10 gives tile 0.
+            // The division is floored, so with TileSize 32 a worldX of -10 gives tile -1.
             // Positions outside the grid count as unblocked, unlike GetTypeAt.
-            int tx = (int)(worldX / TileSize);
-            int ty = (int)(worldY / TileSize);
+            int tx = (int)global::System.Math.Floor(worldX / TileSize);
+            int ty = (int)global::System.Math.Floor(worldY / TileSize);
             if (tx < 0 || ty < 0 || tx >= Width || ty >= Height) return false;
             AboveTileType tile = Type[Idx(tx, ty)];
             return tile == AboveTileType.Cliff || tile == AboveTileType.Mountain || tile == AboveTileType.Tree;
