@@ -62,12 +62,12 @@ namespace MyFourthGame.Engine.UI
             renderer.FillRectangle(EngineColor.Black, new IntRect(previewX, previewY, previewW, previewH));
 
             // The black box stays empty when there is no sprite. A valid save whose preview bytes
-            // were empty also reaches the last branch and reads 'No save selected'.
+            // were empty leaves the box blank.
             if (LoadGameMenuSystem.PreviewSprite != null)
                 renderer.DrawSpriteScreenSpace(LoadGameMenuSystem.PreviewSprite, new IntRect(previewX, previewY, previewW, previewH));
             else if (!string.IsNullOrEmpty(LoadGameMenuSystem.LoadError))
                 renderer.DrawText("Save preview unavailable", previewX + 20, previewY + 20, ErrorColor);
-            else
+            else if (!LoadGameMenuSystem.HasSelection)
                 renderer.DrawText("No save selected", previewX + 20, previewY + 20, TextColor);
 
             // The details column starts 35 pixels to the right of the 480-pixel preview.
