@@ -107,6 +107,13 @@ namespace MyFourthGame.Engine.UI
             {
                 _activeText = message;
                 _startTimestamp = Stopwatch.GetTimestamp();
+                int count = PendingNotifications.Count;
+                for (int i = 0; i < count; i++)
+                {
+                    QueuedNotification notification = PendingNotifications.Dequeue();
+                    if (notification.Owner != owner)
+                        PendingNotifications.Enqueue(notification);
+                }
                 return;
             }
 
