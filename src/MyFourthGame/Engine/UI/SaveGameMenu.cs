@@ -480,7 +480,7 @@ namespace MyFourthGame.Engine.UI
             // end.
             if (shiftHeld)
             {
-                if (selectionAnchor == previousCaret || !HasSelection)
+                if (selectionAnchor == previousCaret)
                     selectionAnchor = previousCaret;
             }
             else
