@@ -235,19 +235,19 @@ namespace MyFourthGame.Engine.UI
 
             // "0.####" shows up to four decimals and drops trailing zeros, so 2 shows as "2" and
             // 1.5 as "1.5".
-            DrawNumericSetting(renderer, "Units", nameof(settings.Units.BaseMovementSpeed), "Base Movement Speed", settings.Units.BaseMovementSpeed.ToString("0.####"), leftX, ref leftY, colWidth);
-            DrawNumericSetting(renderer, "Player", nameof(settings.Player.PlayerSpeedBoostMultiplier), "Player Speed Boost", settings.Player.PlayerSpeedBoostMultiplier.ToString("0.####"), leftX, ref leftY, colWidth);
-            DrawNumericSetting(renderer, "Player", nameof(settings.Player.PlayerVisionRadius), "Player Vision Radius", settings.Player.PlayerVisionRadius.ToString("0.####"), leftX, ref leftY, colWidth);
+            DrawNumericSetting(renderer, "Units", nameof(settings.Units.BaseMovementSpeed), "Base Movement Speed", settings.Units.BaseMovementSpeed.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), leftX, ref leftY, colWidth);
+            DrawNumericSetting(renderer, "Player", nameof(settings.Player.PlayerSpeedBoostMultiplier), "Player Speed Boost", settings.Player.PlayerSpeedBoostMultiplier.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), leftX, ref leftY, colWidth);
+            DrawNumericSetting(renderer, "Player", nameof(settings.Player.PlayerVisionRadius), "Player Vision Radius", settings.Player.PlayerVisionRadius.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), leftX, ref leftY, colWidth);
 
             // The right column starts at the top again, because rightY has not moved yet.
             DrawSection(renderer, "WORLD & TERRAIN", middleX, ref rightY);
 
             DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.WorldWidthInTiles), "World Width", settings.Terrain.WorldWidthInTiles.ToString(), middleX, ref rightY, colWidth);
             DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.WorldHeightInTiles), "World Height", settings.Terrain.WorldHeightInTiles.ToString(), middleX, ref rightY, colWidth);
-            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.HealSecondsPerLayer), "Terrain Heal Interval", settings.Terrain.HealSecondsPerLayer.ToString("0.####"), middleX, ref rightY, colWidth);
-            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.AboveGroundMovementSlowdownMultiplier), "Above-Ground Slowdown", settings.Terrain.AboveGroundMovementSlowdownMultiplier.ToString("0.####"), middleX, ref rightY, colWidth);
-            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.BelowGroundMovementSlowdownMultiplier), "Below-Ground Slowdown", settings.Terrain.BelowGroundMovementSlowdownMultiplier.ToString("0.####"), middleX, ref rightY, colWidth);
-            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.CraterBiomeSize), "Crater Biome Size", settings.Terrain.CraterBiomeSize.ToString("0.####"), middleX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.HealSecondsPerLayer), "Terrain Heal Interval", settings.Terrain.HealSecondsPerLayer.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), middleX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.AboveGroundMovementSlowdownMultiplier), "Above-Ground Slowdown", settings.Terrain.AboveGroundMovementSlowdownMultiplier.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), middleX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.BelowGroundMovementSlowdownMultiplier), "Below-Ground Slowdown", settings.Terrain.BelowGroundMovementSlowdownMultiplier.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), middleX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.CraterBiomeSize), "Crater Biome Size", settings.Terrain.CraterBiomeSize.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), middleX, ref rightY, colWidth);
             DrawNumericSetting(renderer, "Terrain", nameof(settings.Terrain.CraterBiomeIntensity), "Crater Biome Intensity", settings.Terrain.CraterBiomeIntensity.ToString(), middleX, ref rightY, colWidth);
 
             DrawSection(renderer, "FOG OF WAR", middleX, ref rightY);
@@ -255,11 +255,11 @@ namespace MyFourthGame.Engine.UI
             // An interactive row draws its box at FogModeControlBounds from the layout and only
             // its label follows rightY, so adding rows above it moves the label but not the box.
             DrawInteractiveSetting(renderer, "Fog Mode", FormatFogMode(settings.FogOfWar.FogMode), SettingsMenuSystem.FogModeControlBounds, middleX, ref rightY);
-            DrawNumericSetting(renderer, "FogOfWar", nameof(settings.FogOfWar.FogSelfHealSeconds), "Self-Healing Delay", settings.FogOfWar.FogSelfHealSeconds.ToString("0.####"), middleX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "FogOfWar", nameof(settings.FogOfWar.FogSelfHealSeconds), "Self-Healing Delay", settings.FogOfWar.FogSelfHealSeconds.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), middleX, ref rightY, colWidth);
 
             DrawSection(renderer, "COMBAT", middleX, ref rightY);
 
-            DrawNumericSetting(renderer, "Combat", nameof(settings.Combat.ArcherTowerRange), "Archer Tower Range", settings.Combat.ArcherTowerRange.ToString("0.####"), middleX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "Combat", nameof(settings.Combat.ArcherTowerRange), "Archer Tower Range", settings.Combat.ArcherTowerRange.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), middleX, ref rightY, colWidth);
             DrawInteractiveSetting(renderer, "Friendly Fire", OnOff(settings.Combat.FriendlyFireEnabled), SettingsMenuSystem.FriendlyFireControlBounds, middleX, ref rightY);
 
             DrawSection(renderer, "DEBUG", middleX, ref rightY);
@@ -320,17 +320,17 @@ namespace MyFourthGame.Engine.UI
             }
 
             DrawSection(renderer, "GRAPHICS", leftX, ref leftY);
-            DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.PostFxBrightness), "World Brightness", settings.Graphics.PostFxBrightness.ToString("0.####"), leftX, ref leftY, colWidth);
-            DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.MinimapBrightnessBoost), "Minimap Brightness", settings.Graphics.MinimapBrightnessBoost.ToString("0.####"), leftX, ref leftY, colWidth);
+            DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.PostFxBrightness), "World Brightness", settings.Graphics.PostFxBrightness.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), leftX, ref leftY, colWidth);
+            DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.MinimapBrightnessBoost), "Minimap Brightness", settings.Graphics.MinimapBrightnessBoost.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), leftX, ref leftY, colWidth);
             DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.MinimapUpdateRate), "Minimap Update Rate", settings.Graphics.MinimapUpdateRate.ToString(), leftX, ref leftY, colWidth);
-            DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.MinHealthBarZoom), "Minimum Health-Bar Zoom", settings.Graphics.MinHealthBarZoom.ToString("0.####"), leftX, ref leftY, colWidth);
+            DrawNumericSetting(renderer, "Graphics", nameof(settings.Graphics.MinHealthBarZoom), "Minimum Health-Bar Zoom", settings.Graphics.MinHealthBarZoom.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), leftX, ref leftY, colWidth);
 
             DrawSection(renderer, "CAMERA", rightX, ref rightY);
             // The enum name is split into words by FormatName, so a value named "FreeRoam" shows
             // as "Free Roam".
             DrawSelectorSetting(renderer, "Camera Movement Style", FormatName(settings.Camera.CameraMode.ToString()), rightX, ref rightY, colWidth);
             DrawNumericSetting(renderer, "Camera", nameof(settings.Camera.EdgeScrollSpeed), "Edge Scroll Speed", settings.Camera.EdgeScrollSpeed.ToString("0"), rightX, ref rightY, colWidth);
-            DrawNumericSetting(renderer, "Camera", nameof(settings.Camera.CameraSnapThreshold), "Camera Snap Threshold", settings.Camera.CameraSnapThreshold.ToString("0.####"), rightX, ref rightY, colWidth);
+            DrawNumericSetting(renderer, "Camera", nameof(settings.Camera.CameraSnapThreshold), "Camera Snap Threshold", settings.Camera.CameraSnapThreshold.ToString("0.####", System.Globalization.CultureInfo.InvariantCulture), rightX, ref rightY, colWidth);
             DrawSelectorSetting(renderer, "Edge Scroll Priority", FormatName(settings.Camera.CameraPriority.ToString()), rightX, ref rightY, colWidth);
             // The follow mode goes through FormatCameraFollow as a string, and its box is placed
             // by CameraFollowControlBounds.
