@@ -425,6 +425,8 @@ public static class SettingsMenuSystem
         SelectedTab = tab;
         SettingsNumericEditor.Cancel();
         CapturingKeyBinding = null;
+        if (DraggingAudioSlider.HasValue)
+            PersistAudioSlider(DraggingAudioSlider.Value);
         DraggingAudioSlider = null;
         StopNumericMouseRepeat();
         RestoreRememberedFocus();
@@ -502,6 +504,9 @@ public static class SettingsMenuSystem
 
             return false;
         }
+
+        if (key == KeyCode.Right && InputManager.IsKeyDown(KeyCode.Left))
+            return false;
 
         if (justPressed || repeatingAudioArrowKey != key)
         {
@@ -689,8 +694,8 @@ public static class SettingsMenuSystem
     }
 
     /// <summary>
-    /// Footer buttons run their actions directly. Any other control is activated by feeding its
-    /// center point to the selected tab's click handler. For numeric controls the center falls in
+    /// Footer buttons run their actions directly. Any other control except an audio slider is
+    /// activated by feeding its center point to the selected tab's click handler. For numeric controls the center falls in
     /// the middle third, which opens the text editor rather than stepping the value; toggles toggle
     /// and key bindings start capture.
     /// </summary>
@@ -723,7 +728,8 @@ public static class SettingsMenuSystem
                 HandleGraphicsControlClick(clickX, clickY);
                 break;
             case SettingsMenuTab.Audio:
-                HandleAudioControlClick(clickX, clickY);
+                if (!IsAudioSliderControl(FocusedControl))
+                    HandleAudioControlClick(clickX, clickY);
                 break;
             case SettingsMenuTab.Controls:
                 HandleControlsClick(clickX, clickY);
