@@ -131,9 +131,10 @@ namespace MyFourthGame.Engine.UI
             if (!TryGetSettingDescription(label, out string settingDescription))
                 return;
 
+            bool alreadyVisible = visible;
             Offer(hoverBounds, label, "", "", "", settingDescription);
-            // Sets the full-alpha flag whenever a tooltip is visible after the offer.
-            if (visible)
+            // Sets the full-alpha flag only when this offer made the tooltip visible.
+            if (!alreadyVisible && visible)
                 opaqueBackground = true;
         }
 
