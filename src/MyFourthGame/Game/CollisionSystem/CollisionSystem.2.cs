@@ -106,6 +106,11 @@ namespace MyFourthGame.Game.CollisionSystem
 
             for (int j = 0; j < opposingCount; j++)
             {
+                if (opposingIsFriendly ? FriendlyBotCollectorPool.Instances[j] == null : BotCollectorPool.Instances[j] == null)
+                {
+                    continue;
+                }
+
                 // The pre-correction position is kept because the grid and chunk updates need the
                 // old coordinates to remove the unit from its old cell.
                 float beforeOpposingX = opposingX[j];
@@ -580,9 +585,9 @@ namespace MyFourthGame.Game.CollisionSystem
                     botY = newBotY;
                     positionsX[id] = botX;
                     positionsY[id] = botY;
-                    // The refreshed bounds are the full render box rather than the centred
-                    // collider, so later mountain tests in this loop use the larger box.
-                    botMountainBounds = new FloatRect(botX, botY, botW, botH);
+                    // The refreshed bounds are the centred collider, so later mountain tests in
+                    // this loop use the same box as the first test.
+                    botMountainBounds = GetBotCollisionBounds(botX, botY, botW, botH);
                 }
             }
 
@@ -699,8 +704,8 @@ namespace MyFourthGame.Game.CollisionSystem
             // Walls first so a player-built wall on top of a building wins.
             foreach (var w in Core.WallsList)
             {
-                // Walls are not null- or destroyed-checked here, unlike buildings below.
-                if (Contains(w.Bounds, wp))
+                // Null and destroyed walls cannot be picked up, as with buildings below.
+                if (w != null && !w.IsDestroyed && Contains(w.Bounds, wp))
                 {
                     return w;
                 }
@@ -733,8 +738,9 @@ namespace MyFourthGame.Game.CollisionSystem
             foreach (var other in Core.WallsList)
             {
                 if (other == null || other.IsDestroyed) continue;
-                // The dragged wall is not excluded from this loop, so any overlap with its own
-                // current footprint makes the drop invalid.
+                // Skips the dragged wall by reference so its own current footprint doesn't
+                // block the move.
+                if (other == wall) continue;
                 if (proposedRect.Intersects(other.NewWallEntity.WorldBounds))
                 {
                     return false;
@@ -931,13 +937,13 @@ namespace MyFourthGame.Game.CollisionSystem
                     player.CollisionHeight);
                 bool yFree = !CollidesWithEnvironmentWorld(testYBounds) && !TerrainCollision.IntersectsImpassable(testYBounds);
 
-                // If both single-axis moves are free but the diagonal is blocked, nextWorldPos is
-                // left unchanged and the player still enters the corner.
+                // If both single-axis moves are free but the diagonal is blocked, or neither is
+                // free, the player stays at the current position.
                 if (xFree && !yFree)
                     nextWorldPos.Y = currentWorldPos.Y;
                 else if (yFree && !xFree)
                     nextWorldPos.X = currentWorldPos.X;
-                else if (!xFree && !yFree)
+                else
                     nextWorldPos = currentWorldPos;
             }
         }

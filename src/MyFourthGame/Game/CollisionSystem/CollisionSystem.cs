@@ -1238,10 +1238,9 @@ namespace MyFourthGame.Game.CollisionSystem
                     nextWorldPos.Y = currentWorldPos.Y;
                 }
 
-                // If both axes are blocked alone, the whole vector, Z included, becomes the
-                // current position. If neither is blocked alone, as when only the diagonal corner
-                // touches, the clamped next position is kept.
-                if (blockedOnX && blockedOnY)
+                // If both axes are blocked alone, or neither is, as when only the diagonal corner
+                // touches, the whole vector, Z included, becomes the current position.
+                if (blockedOnX == blockedOnY)
                 {
                     nextWorldPos = currentWorldPos;
                 }
