@@ -527,8 +527,8 @@ namespace MyFourthGame.Game.CollisionSystem
 
                     Wall obstacle = Core.WallsList[obstacleIndex];
 
-                    // Empty wall slots are skipped.
-                    if (obstacle == null)
+                    // Empty or destroyed wall slots are skipped.
+                    if (obstacle == null || obstacle.IsDestroyed)
                         continue;
 
                     var obstacleBounds = new FloatRect(
@@ -865,6 +865,9 @@ namespace MyFourthGame.Game.CollisionSystem
 
             foreach (Wall w in Core.WallsList)
             {
+                if (w == null || w.IsDestroyed)
+                    continue;
+
                 if (Contains(w.Bounds, world)) return w;
             }
 
@@ -902,6 +905,9 @@ namespace MyFourthGame.Game.CollisionSystem
                 Wall other = Core.WallsList[i];
 
                 if (other == null || other.IsDestroyed)
+                    continue;
+
+                if (other == wall)
                     continue;
 
                 if (proposedRect.Intersects(other.NewWallEntity.WorldBounds))
