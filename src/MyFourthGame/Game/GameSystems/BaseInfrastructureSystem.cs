@@ -469,16 +469,16 @@ namespace MyFourthGame.Game.GameSystems
         }
 
         /// <summary>
-        /// Maps the base state to a factor: Normal gives 1, LowPower 0.5 and NoPower 0. A building
-        /// that was not grouped at the last rebuild also gets 0.
+        /// Maps the base state to a factor: Normal gives 1, LowPower 0.5 and NoPower 0. A participating
+        /// building that was not grouped at the last rebuild also gets 0.
         /// </summary>
         public static float GetBuildingPowerPerformance(Building? building)
         {
             if (building is null || building.IsDestroyed)
                 return 0f;
 
-            // Construction Yards always run at full performance.
-            if (building is ConstructionYard)
+            // Construction Yards and buildings outside base infrastructure always run at full performance.
+            if (building is ConstructionYard || !building.ParticipatesInBaseInfrastructure)
                 return 1f;
 
             EnsurePowerCache();
