@@ -1538,6 +1538,7 @@ namespace MyFourthGame.Game.GameSystems
                 routeState.FinalRenderY = finalRenderY;
                 routeState.RouteNodeIndices = Array.Empty<int>();
                 routeState.WaypointIndex = 0;
+                routeState.RouteRequestPending = false;
 
                 // A cache hit skips the queue entirely and can steer in this same call.
                 if (TryGetGreenCachedRoute(
