@@ -31,6 +31,7 @@ public static class MapEditorUndoSystem
     {
         public int ListIndex;
         public IPlaceable Feature;
+        public bool WasTree;
     }
 
     private sealed class EditorAction
@@ -161,7 +162,8 @@ public static class MapEditorUndoSystem
             new FeatureSnapshot
             {
                 ListIndex = listIndex,
-                Feature = feature
+                Feature = feature,
+                WasTree = Core.TreesList.Contains(feature)
             });
     }
 
@@ -239,9 +241,10 @@ public static class MapEditorUndoSystem
         foreach (FeatureSnapshot snapshot in
                  action.RemovedFeatures)
         {
-            // This is a reference test against the trees list. A removed tree whose slot was
-            // nulled does not match it, so it falls to the mountains branch.
-            if (Core.TreesList.Contains(
+            // The owning list was noted when the removal was recorded, so a tree whose slot was
+            // nulled still returns to the trees list.
+            if (snapshot.WasTree ||
+                Core.TreesList.Contains(
                     snapshot.Feature))
             {
                 // The original slot is reused when it is still in range. Otherwise the feature is
