@@ -251,15 +251,15 @@ namespace MyFourthGame.Game.GameSystems
             int tilesHigh = Ghost.Height / 16;
 
             // With an odd footprint such as 3x3 tiles (48x48), the center is snapped to a tile
-            // edge. For example, a cursor at x=100 rounds to 96, giving a left edge of 72, which
-            // is not a multiple of 16. Even or mixed footprints snap the left edge instead.
+            // center. For example, a cursor at x=100 snaps to 104, giving a left edge of 80, which
+            // is a multiple of 16. Even or mixed footprints snap the left edge instead.
             if ((tilesWide % 2 == 1) && (tilesHigh % 2 == 1))
             {
-                // Odd tile footprints: center on cursor, snap to nearest tile boundary
+                // Odd tile footprints: center on cursor, snap to the tile center under it
                 float centerX = targetPos.X + Ghost.Width * 0.5f;
                 float centerY = targetPos.Y + Ghost.Height * 0.5f;
-                centerX = MathF.Round(centerX / 16f) * 16f;
-                centerY = MathF.Round(centerY / 16f) * 16f;
+                centerX = MathF.Floor(centerX / 16f) * 16f + 8f;
+                centerY = MathF.Floor(centerY / 16f) * 16f + 8f;
                 targetPos.X = centerX - Ghost.Width * 0.5f;
                 targetPos.Y = centerY - Ghost.Height * 0.5f;
             }

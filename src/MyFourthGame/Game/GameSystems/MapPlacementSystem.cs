@@ -364,9 +364,9 @@ namespace MyFourthGame.Game.GameSystems
                     float centerX = ghostPos.X + Ghost.Width * 0.5f;
                     float centerY = ghostPos.Y + Ghost.Height * 0.5f;
                     // Odd case example: a 48x48 ghost with the mouse at (100, 70) has its centre
-                    // rounded to (96, 64), giving a position of (72, 40).
-                    centerX = MathF.Round(centerX / 16f) * 16f;
-                    centerY = MathF.Round(centerY / 16f) * 16f;
+                    // snapped to (104, 72), giving a position of (80, 48).
+                    centerX = MathF.Floor(centerX / 16f) * 16f + 8f;
+                    centerY = MathF.Floor(centerY / 16f) * 16f + 8f;
                     ghostPos.X = centerX - Ghost.Width * 0.5f;
                     ghostPos.Y = centerY - Ghost.Height * 0.5f;
                 }
