@@ -138,7 +138,7 @@ namespace MyFourthGame.Game.GameSystems
                 return;
             }
 
-            bool isMouseOverMinimap = Core.IsMouseOverMinimap(Input.InputManager.MousePosition.X, Input.InputManager.MousePosition.Y);
+            bool isMouseOverMinimap = Core.MinimapOverrideActive || Core.IsMouseOverMinimap(Input.InputManager.MousePosition.X, Input.InputManager.MousePosition.Y);
 
             // Terrain depth brush: pick-then-paint in one stroke when on Top terrain layer.
             if (CurrentToolMode == MapToolMode.None && Input.InputManager.WasMouseJustPressed(Input.MouseButton.Left) && !isMouseOverMinimap)

@@ -219,7 +219,7 @@ namespace MyFourthGame.Game.GameSystems
 
             // Click-lock: if this click belongs to the editor's minimap, the
             // minimap owns it — no tool may treat it as a map action.
-            bool mapEditorClickOnMinimap = Core.IsMouseOverMinimap(
+            bool mapEditorClickOnMinimap = Core.MinimapOverrideActive || Core.IsMouseOverMinimap(
                 InputManager.MousePosition.X, InputManager.MousePosition.Y);
 
             // Terrain-sculpt tool: start a new stroke on a fresh click outside the
