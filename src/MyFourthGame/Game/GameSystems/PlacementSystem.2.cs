@@ -79,6 +79,7 @@ public static class PlacementSystem
         _wallLineAnchorSet = false;
         _wallLineAnchor = Vector3.Zero;
         _wallLinePreviews.Clear();
+        IsPlacementValid = false;
         if (type == "ArcherTower") Ghost = new ArcherTower(Guid.NewGuid().ToString());
         if (type == "Wall") Ghost = new Wall(Guid.NewGuid().ToString());
         if (type == "Barracks") Ghost = new Barracks(Guid.NewGuid().ToString());

@@ -126,6 +126,7 @@ namespace MyFourthGame.Game.GameSystems
             _wallLineAnchorSet = false;
             _wallLineAnchor = Vector3.Zero;
             _wallLinePreviews.Clear();
+            IsPlacementValid = false;
 
             // A type string that matches no case leaves Ghost null, so IsPlacing stays false and
             // the call does nothing else.
