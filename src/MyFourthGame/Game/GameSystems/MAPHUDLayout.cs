@@ -47,12 +47,10 @@ public static class MAPHUDLayout
         Rectangle minimap = MinimapRect(viewport);
         Rectangle unitInfo = UnitInfoRect(viewport);
 
-        int gap = 53;
-
         int left = unitInfo.Right + Padding;
-        // Example at 1280 × 720: left = 208 + 8 = 216 and width = (1016 - 8) - (216 - 53) = 845,
-        // so the grid ends at x = 1061.
-        int width = (minimap.X - Padding) - (left - gap);
+        // Example at 1280 × 720: left = 208 + 8 = 216 and width = (1016 - 8) - 216 = 792,
+        // so the grid ends at x = 1008, one padding before the minimap.
+        int width = (minimap.X - Padding) - left;
 
         return new Rectangle(
             left,

@@ -67,7 +67,7 @@ namespace MyFourthGame.Game.GameSystems
             Rectangle resources = ResourcesRect(viewport);
             int left = resources.Right + Padding;
             int right = minimap.X - Padding;
-            int width = right - (left - 53);
+            int width = right - left;
             return new Rectangle(left, hud.Y + Padding, width, hud.Height - Padding * 2);
         }
 
