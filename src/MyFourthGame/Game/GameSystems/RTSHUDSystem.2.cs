@@ -43,20 +43,18 @@ public static class RTSHUDLayout
     }
 
     /// <summary>
-    /// The grid starts after the resources panel, but its width counts from 53 px further left, so
-    /// it is 53 px wider than the space before the minimap and runs under it. Example: with a
-    /// 1280-wide viewport, x is 216 and the width is 1016 - 163 = 853.
+    /// The grid starts after the resources panel and ends one padding before the minimap.
+    /// Example: with a 1280-wide viewport, x is 216 and the width is 1008 - 216 = 792.
     /// </summary>
     public static Rectangle BuildGridRect(Size viewport)
     {
         Rectangle hud = HudRect(viewport);
         Rectangle minimap = MinimapRect(viewport);
         Rectangle res = ResourcesRect(viewport);
-        int gap = 53;
         int x = res.Right + Padding;
         int y = hud.Y + Padding;
         int buildGridRight = minimap.X - Padding;
-        int buildGridWidth = buildGridRight - (res.Right + Padding - gap);
+        int buildGridWidth = buildGridRight - x;
         int buildGridHeight = hud.Height - 2 * Padding;
         return new Rectangle(x, y, buildGridWidth, buildGridHeight);
     }
