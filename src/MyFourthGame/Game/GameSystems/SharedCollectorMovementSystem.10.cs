@@ -2132,7 +2132,7 @@ namespace MyFourthGame.Game.GameSystems
             if (frameDifference > TANK_PIVOT_THRESHOLD_FRAMES)
             {
                 data.IsTurning[botId] = true;
-                data.IsMoving[botId] = false;
+                data.IsMoving[botId] = true;
                 return 0.0f;
             }
 

@@ -940,7 +940,7 @@ namespace MyFourthGame.Game.GameSystems
                 6)
             {
                 data.IsTurning[botId] = true;
-                data.IsMoving[botId] = false;
+                data.IsMoving[botId] = true;
                 return 0.0f;
             }
 
