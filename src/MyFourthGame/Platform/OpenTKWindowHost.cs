@@ -381,9 +381,9 @@ namespace MyFourthGame.Platform
             _tempHostUpdateCalls = 0;
             _tempHostEngineTickCalls = 0;
             _tempHostRenderCalls = 0;
-            // Restarting from now means the first render after a report measures its interval from
-            // the report.
-            _tempHostLastRenderStart = Stopwatch.GetTimestamp();
+            // Clearing it means the first render after a report adds no interval, so each window
+            // holds one fewer interval than renders.
+            _tempHostLastRenderStart = 0L;
             _tempHostDebugReportStopwatch.Restart();
         }
 
