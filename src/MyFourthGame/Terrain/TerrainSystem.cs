@@ -777,7 +777,7 @@ public class TerrainSystem
                     continue;
                 }
 
-                // Phase 1: raised ground drops back toward its baseline elevation as grass.
+                // Phase 1: ground elevation moves back toward its baseline elevation as grass.
                 byte curAg = _aboveGroundElevation[idx];
                 // Without baseline memory both targets are flat grass: elevation 0 and palette 0.
                 byte tgtAg = _editorBaselineHasMem[idx] ? _editorBaselineElevation[idx] : (byte)0;
@@ -786,15 +786,17 @@ public class TerrainSystem
                 byte curTop = _topPaletteIndex[idx];
                 byte tgtTop = _editorBaselineHasMem[idx] ? _editorBaselinePalette[idx] : (byte)0;
 
-                // Elevation heals before the surface: each step lowers one level and keeps the
-                // surface grass, so elevation 3 over target 0 takes three steps, each a full
+                // Elevation heals before the surface: each step moves one level toward the target
+                // and keeps the surface grass until the target elevation brings back the baseline
+                // palette, so elevation 3 over target 0 takes three steps, each a full
                 // HealSecondsPerLayer apart.
-                if (curAg > tgtAg)
+                if (curAg != tgtAg)
                 {
-                    _aboveGroundElevation[idx]--;
-                    _topPaletteIndex[idx] = 0;
-                    _topColor[idx] = TerrainPalette.GetColor(0);
-                    _terrainType[idx] = TerrainType.Grass;
+                    _aboveGroundElevation[idx] = (byte)(curAg > tgtAg ? curAg - 1 : curAg + 1);
+                    byte restoredPalette = _aboveGroundElevation[idx] == tgtAg ? tgtTop : (byte)0;
+                    _topPaletteIndex[idx] = restoredPalette;
+                    _topColor[idx] = TerrainPalette.GetColor(restoredPalette);
+                    _terrainType[idx] = MapPaletteIndexToTerrainType(restoredPalette);
                     _popInAlpha[idx] = 255;
 
                     MiniMapRenderer.MarkTerrainDirty();
@@ -802,9 +804,9 @@ public class TerrainSystem
                     int tileY = idx / WidthInTiles;
                     MarkChunkDirtyForTile(tileX, tileY, TempDebugChunkDirtySource.Healing);
 
-                    // Stops once elevation is at its target and the surface, as read before this
-                    // step, needs no repair; otherwise another full-length step is scheduled.
-                    if (_aboveGroundElevation[idx] == tgtAg && curTop <= tgtTop)
+                    // Stops once elevation is at its target, where the baseline palette is back;
+                    // otherwise another full-length step is scheduled.
+                    if (_aboveGroundElevation[idx] == tgtAg)
                     {
                         CancelHealing(idx);
                     }
