@@ -126,10 +126,10 @@ public static class TerrainCollision
         var ats = Core.AboveTerrain;
         if (ats != null)
         {
-            int tlX = (int)(rect.Left / tile);
-            int tlY = (int)(rect.Top / tile);
-            int tlR = (int)((rect.Right - 0.001f) / tile);
-            int tlB = (int)((rect.Bottom - 0.001f) / tile);
+            int tlX = (int)Math.Floor(rect.Left / tile);
+            int tlY = (int)Math.Floor(rect.Top / tile);
+            int tlR = (int)Math.Floor((rect.Right - 0.001f) / tile);
+            int tlB = (int)Math.Floor((rect.Bottom - 0.001f) / tile);
             if (tlX < 0) tlX = 0;
             if (tlY < 0) tlY = 0;
             if (tlR >= TerrainSystem.WidthInTiles) tlR = TerrainSystem.WidthInTiles - 1;
