@@ -150,12 +150,12 @@ public static class TerrainCollision
         {
             // Pixel sample at each tile — cheap, catches occupancy at collision rect boundaries.
             // World coord convention: origin +0.1px stays inside tile N for positive indices.
-            int ax1 = (int)(rect.Left / tilePixels);
-            int ay1 = (int)(rect.Top / tilePixels);
-            int ax2 = (int)((rect.Right - 0.001f) / tilePixels);
-            int ay2 = (int)((rect.Bottom - 0.001f) / tilePixels);
+            int ax1 = (int)Math.Floor(rect.Left / tilePixels);
+            int ay1 = (int)Math.Floor(rect.Top / tilePixels);
+            int ax2 = (int)Math.Floor((rect.Right - 0.001f) / tilePixels);
+            int ay2 = (int)Math.Floor((rect.Bottom - 0.001f) / tilePixels);
 
-            // The above-ground range uses an int cast, which truncates toward zero, and is then
+            // The above-ground range uses floor, like the tile range, and is then
             // clamped to the map the same way as the tile range.
             if (ax1 < 0) ax1 = 0;
             if (ay1 < 0) ay1 = 0;
