@@ -303,10 +303,10 @@ public class TerrainSystem
 
     public void WorldToTile(float worldX, float worldY, out int tileX, out int tileY)
     {
-        // The cast truncates toward zero, so world coordinates between -16 and 0 map to tile 0
-        // rather than -1.
-        tileX = (int)(worldX / TileSize);
-        tileY = (int)(worldY / TileSize);
+        // The division is floored, so world coordinates between -16 and 0 map to tile -1
+        // rather than 0.
+        tileX = (int)MathF.Floor(worldX / TileSize);
+        tileY = (int)MathF.Floor(worldY / TileSize);
     }
 
     private void ScheduleHealing(int idx, double delay)
@@ -428,18 +428,19 @@ public class TerrainSystem
                 byte currentPalette = _topPaletteIndex[i];
                 byte targetPaletteIndex = _editorBaselineHasMem[i] ? _editorBaselinePalette[i] : (byte)0;
 
-                // Elevation heals before palette: a raised tile first loses one height step per
-                // HealSecondsPerLayer, staying grass, and only once it reaches the baseline height
-                // does the palette start stepping back.
-                if (currentElevation > targetElevation)
+                // Elevation heals before palette: a raised or lowered tile first moves one height
+                // step per HealSecondsPerLayer toward the baseline, staying grass, and only once it
+                // reaches the baseline height does the palette start stepping back.
+                if (currentElevation != targetElevation)
                 {
-                    // Decrease elevation by 1
-                    _aboveGroundElevation[i] = (byte)(currentElevation - 1);
+                    // Move elevation one step toward the baseline
+                    _aboveGroundElevation[i] = (byte)(currentElevation > targetElevation ? currentElevation - 1 : currentElevation + 1);
                     
-                    // Keep palette at 0
-                    _topPaletteIndex[i] = 0;
-                    _topColor[i] = TerrainPalette.GetColor(0);
-                    _terrainType[i] = TerrainSystem.TerrainType.Grass;
+                    // Keep palette at 0 until the baseline height is reached, then restore the baseline palette
+                    byte restoredPalette = _aboveGroundElevation[i] == targetElevation ? targetPaletteIndex : (byte)0;
+                    _topPaletteIndex[i] = restoredPalette;
+                    _topColor[i] = TerrainPalette.GetColor(restoredPalette);
+                    _terrainType[i] = MapPaletteIndexToTerrainType(restoredPalette);
                     _popInAlpha[i] = 255;
                     MiniMapRenderer.MarkTerrainDirty();
 
@@ -447,10 +448,9 @@ public class TerrainSystem
                     int tileY = i / WidthInTiles;
                     MarkChunkDirtyForTile(tileX, tileY, TempDebugChunkDirtySource.Healing);
 
-                    // This compares the palette read before the tile was forced to grass, so a
-                    // tile whose baseline palette is above 0 finishes healing here and keeps
-                    // palette 0 instead of returning to its baseline palette.
-                    if (_aboveGroundElevation[i] == targetElevation && currentPalette <= targetPaletteIndex)
+                    // Once the baseline height is reached the palette is back at its baseline,
+                    // so healing finishes here.
+                    if (_aboveGroundElevation[i] == targetElevation)
                     {
                         CancelHealing(i);
                     }
