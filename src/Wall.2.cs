@@ -62,11 +62,10 @@ public class Wall : IDraggable, IPlaceable, IRenderable
         {
             // Hit points never go below zero; any damage that reaches zero triggers OnDestroyed.
             hitpoints = Math.Max(value, 0);
-            if (hitpoints == 0)
+            if (hitpoints == 0 && !IsDestroyed)
             {
-                // This runs every time the value is set to zero or lower, not just the first time,
-                // so setting Health to zero on a wall already at zero repeats the chunk removal
-                // and the dirty mark. Destroy guards against that with IsDestroyed.
+                // This runs only the first time the value reaches zero, so the chunk removal and
+                // the dirty mark are not repeated. Destroy also guards against that with IsDestroyed.
                 OnDestroyed();
             }
         }
