@@ -78,6 +78,22 @@ public class MapEditorTests(GameHarness game)
             Assert.Equal(baseline, Core.Terrain.GetTopPaletteIndex(ring.X, ring.Y));
             Assert.Equal(7, Core.Terrain.GetTopPaletteIndex(crater.X, crater.Y));
             Assert.Equal(7, Core.Terrain.GetAboveGroundElevation(mountain.X, mountain.Y));
+
+            // Raised in play, the crater ring sinks back to its edited layer, not to grass.
+            game.KeyDown(Keys.LeftShift);
+            game.Click(MouseButton.Right, 900, 300);
+            game.KeyUp(Keys.LeftShift);
+            Assert.True(Core.Terrain.GetAboveGroundElevation(ring.X, ring.Y) > 0);
+            game.StepUntil(() => Core.Terrain.GetAboveGroundElevation(ring.X, ring.Y) == 0);
+            Assert.Equal(baseline, Core.Terrain.GetTopPaletteIndex(ring.X, ring.Y));
+
+            // Dug in play, the edited mountain's slope grows back to its edited height.
+            (int X, int Y) slope = TileAt(1650, 300);
+            byte height = Core.Terrain.GetAboveGroundElevation(slope.X, slope.Y);
+            Assert.InRange(height, 1, 6);
+            game.Click(MouseButton.Left, 1650, 300);
+            Assert.Equal(height - 1, Core.Terrain.GetAboveGroundElevation(slope.X, slope.Y));
+            game.StepUntil(() => Core.Terrain.GetAboveGroundElevation(slope.X, slope.Y) == height);
         }
         finally
         {

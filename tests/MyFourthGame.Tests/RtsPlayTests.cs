@@ -264,8 +264,10 @@ public class RtsPlayTests(GameHarness game)
     [Fact]
     public void TheTankDrivesWithArrowsAndGoesWhereTheLeftButtonPoints()
     {
+        Settings.Current.FogOfWar.FogMode = FogOfWarMode.Shroud;
         NewMatch();
         var start = Core.Player1.WorldPosition;
+        var startCentre = PlayerCentre;
         game.KeyDown(Keys.Up);
         game.Step(20);
         game.KeyUp(Keys.Up);
@@ -278,6 +280,9 @@ public class RtsPlayTests(GameHarness game)
         game.StepUntil(() => !Core.Player1.HasMoveTarget);
         Assert.InRange(PlayerCentre.X - target.X, -2f, 2f);
         Assert.InRange(PlayerCentre.Y - target.Y, -2f, 2f);
+
+        // Shroud keeps the ground the tank has left in view.
+        Assert.Equal(FogTileState.Visible, Core.FogOfWar.GetStateAtWorld(startCentre.X, startCentre.Y));
     }
 
     [Fact]
