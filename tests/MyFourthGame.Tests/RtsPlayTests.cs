@@ -321,6 +321,18 @@ public class RtsPlayTests(GameHarness game)
         game.KeyUp(Keys.D);
         float gap = Core.BuildingsList[0].CollisionBounds.Left - Core.Player1.CollisionBounds.Right;
         Assert.InRange(gap, -1f, 5f);
+
+        // Driving diagonally at its top-left corner, where each axis alone is free, stops short.
+        var yard = Core.BuildingsList[0].CollisionBounds;
+        var box = Core.Player1.CollisionBounds;
+        var at = Core.Player1.WorldPosition;
+        Core.Player1.WorldPosition = new Vector3(at.X + yard.Left - 1f - box.Right, at.Y + yard.Top - 1f - box.Bottom, 0f);
+        game.KeyDown(Keys.D);
+        game.KeyDown(Keys.S);
+        game.Step(10);
+        game.KeyUp(Keys.D);
+        game.KeyUp(Keys.S);
+        Assert.False(Core.Player1.CollisionBounds.Intersects(yard));
     }
 
     [Fact]
