@@ -130,6 +130,12 @@ public class SaveLoadTests(GameHarness game) : IDisposable
         Combo(Keys.LeftShift, Keys.Right);
         Combo(Keys.LeftShift, Keys.Right);
         Assert.Equal((6, 8), (SaveGameMenuSystem.SelectionStart, SaveGameMenuSystem.SelectionEnd));
+        // Shift+Left back onto the anchor empties the selection; Shift+Right selects again.
+        Combo(Keys.LeftShift, Keys.Left);
+        Combo(Keys.LeftShift, Keys.Left);
+        Assert.Equal(SaveGameMenuSystem.SelectionStart, SaveGameMenuSystem.SelectionEnd);
+        Combo(Keys.LeftShift, Keys.Right);
+        Combo(Keys.LeftShift, Keys.Right);
         game.Press(Keys.Delete);
         Assert.Equal("Alpha se", SaveGameMenuSystem.SaveName);
         game.Press(Keys.Backspace);
