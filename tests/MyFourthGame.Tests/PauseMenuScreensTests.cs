@@ -120,6 +120,10 @@ public class PauseMenuScreensTests(GameHarness game)
         game.Click(MouseButton.Left, master.X + 5 + (master.Width - 10) * 0.25f, master.Y + master.Height / 2);
         Assert.Equal("0.25", Ini("Audio", "MasterVolume"));
         Assert.Equal(0.25f, SoundManager.MasterVolume);
+        // Enter on the focused slider keeps the chosen volume.
+        Assert.Equal(Id.MasterVolume, SettingsMenuSystem.FocusedControl);
+        game.Press(Keys.Enter);
+        Assert.Equal("0.25", Ini("Audio", "MasterVolume"));
 
         Settings.Load(Settings.FilePath);
         Assert.Equal(21, Settings.Current.Gameplay.MaxBots);
@@ -162,6 +166,13 @@ public class PauseMenuScreensTests(GameHarness game)
         Assert.False(SettingsNumericEditor.IsEditing);
         Assert.Equal(PauseMenuState.Settings, PauseMenuSystem.State);
         Assert.Equal(150, Settings.Current.Gameplay.MaxBots);
+
+        // A heal interval in range but under one decimal is taken as typed.
+        Click(Bounds(Id.TerrainHealInterval), 0.5f);
+        Type("0.03");
+        game.Press(Keys.Enter);
+        Assert.False(SettingsNumericEditor.IsEditing);
+        Assert.Equal(0.03, Settings.Current.Terrain.HealSecondsPerLayer, 4);
 
         // At the top of its range an arrow changes nothing.
         Click(Bounds(Id.CraterBiomeIntensity), 0.9f);
