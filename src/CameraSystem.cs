@@ -316,9 +316,9 @@ public class CameraSystem
         // A move of more than 0.5 world units on either axis counts.
         if (!playerMovedSinceMinimap)
         {
-            // Detect actual movement deltas (use Mathf.Abs when comparing to avoid sign issues)
-            if (Mathf.Abs(playerWorldPosition.X - lastPlayerPos.X) > 0.5f ||
-                Mathf.Abs(playerWorldPosition.Y - lastPlayerPos.Y) > 0.5f)
+            // Detect actual movement deltas (use MathF.Abs when comparing to avoid sign issues)
+            if (MathF.Abs(playerWorldPosition.X - lastPlayerPos.X) > 0.5f ||
+                MathF.Abs(playerWorldPosition.Y - lastPlayerPos.Y) > 0.5f)
             {
                 playerMovedSinceMinimap = true;
             }
@@ -426,7 +426,7 @@ public class CameraSystem
             // Keeps 1 - damping*dt of the velocity, floored at zero. With damping 8 and dt 1/60 it
             // keeps about 0.867, so a velocity of 10 moves the camera about 8.7 units; at dt 0.125
             // or more it keeps nothing.
-            float smoothing = 1f - Mathf.Min(1f, damping * dt);
+            float smoothing = 1f - MathF.Min(1f, damping * dt);
             vx *= smoothing;
             vy *= smoothing;
 
@@ -628,8 +628,8 @@ public class CameraSystem
         // movement.
         if (intent.Any) playerMovedSinceMinimap = false;
 
-        vx = Mathf.Max(-maxSpeed, Mathf.Min(maxSpeed, vx));
-        vy = Mathf.Max(-maxSpeed, Mathf.Min(maxSpeed, vy));
+        vx = MathF.Max(-maxSpeed, MathF.Min(maxSpeed, vx));
+        vy = MathF.Max(-maxSpeed, MathF.Min(maxSpeed, vy));
 
         State.RtsCameraVelocity = new Vector3(vx, vy, 0f);
 
@@ -806,7 +806,7 @@ public class CameraSystem
         
         // Taking the smaller ratio fits the whole world inside the minimap: a 200x100 minimap over
         // a 100x100-tile world (1600x1600) gives 0.125 and 0.0625, so the result is 0.0625.
-        return Mathf.Min(scaleX, scaleY);
+        return MathF.Min(scaleX, scaleY);
     }
 
     // Convert a minimap client position (pixels within minimap) into a world position.
