@@ -844,12 +844,12 @@ namespace MyFourthGame.Game.GameSystems
                         float radialX = dx * inverseApproachDistance;
                         float radialY = dy * inverseApproachDistance;
 
-                        // collectorIsOutside is true when the collector is closer than 250 units,
+                        // collectorIsInsideExitRing is true when the collector is closer than 250 units,
                         // and it selects the outward radial, which points from the return point
                         // toward the collector.
-                        bool collectorIsOutside = approachDistance < 250f;
-                        data.RefineryExitDirectionX[i] = collectorIsOutside ? radialX : -radialX;
-                        data.RefineryExitDirectionY[i] = collectorIsOutside ? radialY : -radialY;
+                        bool collectorIsInsideExitRing = approachDistance < 250f;
+                        data.RefineryExitDirectionX[i] = collectorIsInsideExitRing ? radialX : -radialX;
+                        data.RefineryExitDirectionY[i] = collectorIsInsideExitRing ? radialY : -radialY;
                         data.RefineryExitDistanceRemaining[i] = MathF.Abs(approachDistance - 250f);
                     }
                     else

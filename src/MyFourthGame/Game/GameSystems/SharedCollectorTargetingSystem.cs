@@ -226,7 +226,7 @@ namespace MyFourthGame.Game.GameSystems
                     // A collector returning to a valid building, still farther than 400 units from
                     // it, re-checks on cooldown expiry whether a closer non-excluded building now
                     // exists.
-                    bool lockCurrentRefinery = refineryValid &&
+                    bool recheckCurrentRefinery = refineryValid &&
                                                state[i] == HarvesterState.ReturningToRefinery &&
                                                !targetInAssignmentArea &&
                                                buildingSearchCooldown[i] <= 0f;
@@ -234,7 +234,7 @@ namespace MyFourthGame.Game.GameSystems
                     // A collector without a valid building searches as soon as its cooldown
                     // allows.
                     bool chooseNewRefinery = !refineryValid && buildingSearchCooldown[i] <= 0f;
-                    if (lockCurrentRefinery || chooseNewRefinery)
+                    if (recheckCurrentRefinery || chooseNewRefinery)
                     {
                         // Passing create false returns null when the collector has no exclusions
                         // yet, which the search treats as excluding nothing.
