@@ -1409,16 +1409,16 @@ public class TerrainSystem
                     {
                         // Explored tiles outside shroud mode have the lower three bytes of the
                         // colour scaled to 35% while the top byte is kept.
-                        uint redColor = (color >> 24) & 0xFF;
-                        uint greenColor = (color >> 16) & 0xFF;
-                        uint blueColor = (color >> 8) & 0xFF;
-                        uint alphaColor = color & 0xFF;
+                        uint alphaChannel = (color >> 24) & 0xFF;
+                        uint redChannel = (color >> 16) & 0xFF;
+                        uint greenChannel = (color >> 8) & 0xFF;
+                        uint blueChannel = color & 0xFF;
 
-                        greenColor = (uint)(greenColor * 0.35f);
-                        blueColor = (uint)(blueColor * 0.35f);
-                        alphaColor = (uint)(alphaColor * 0.35f);
+                        redChannel = (uint)(redChannel * 0.35f);
+                        greenChannel = (uint)(greenChannel * 0.35f);
+                        blueChannel = (uint)(blueChannel * 0.35f);
 
-                        color = (redColor << 24) | (greenColor << 16) | (blueColor << 8) | alphaColor;
+                        color = (alphaChannel << 24) | (redChannel << 16) | (greenChannel << 8) | blueChannel;
                     }
                 }
 
