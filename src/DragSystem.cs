@@ -345,21 +345,21 @@ public class DragSystem
             // Snap back to original position
             if (CurrentTarget is Building b)
             {
-                float old2X = b.WorldPosition.X;
-                float old2Y = b.WorldPosition.Y;
+                float oldWorldX = b.WorldPosition.X;
+                float oldWorldY = b.WorldPosition.Y;
                 // Restoring the position is not enough on its own. The chunk grid and the GPU
                 // change tracker are told too, so chunk lookups and GPU data follow the restored
                 // spot.
                 b.WorldPosition = _lastValidWorldPos;
-                ChunkSystem.MoveBuilding(b.StructureId, old2X, old2Y, b.WorldPosition.X, b.WorldPosition.Y);
+                ChunkSystem.MoveBuilding(b.StructureId, oldWorldX, oldWorldY, b.WorldPosition.X, b.WorldPosition.Y);
                 StructureGpuChangeTracker.MarkBuildingDirty(b.StructureId);
             }
             else if (CurrentTarget is Wall w)
             {
-                float old2X = w.WorldPosition.X;
-                float old2Y = w.WorldPosition.Y;
+                float oldWorldX = w.WorldPosition.X;
+                float oldWorldY = w.WorldPosition.Y;
                 w.WorldPosition = _lastValidWorldPos;
-                ChunkSystem.MoveWall(w.StructureId, old2X, old2Y, w.WorldPosition.X, w.WorldPosition.Y);
+                ChunkSystem.MoveWall(w.StructureId, oldWorldX, oldWorldY, w.WorldPosition.X, w.WorldPosition.Y);
                 StructureGpuChangeTracker.MarkWallDirty(w.StructureId);
             }
 
@@ -384,18 +384,18 @@ public class DragSystem
             // Snap back to original position
             if (CurrentTarget is Building b)
             {
-                float old2X = b.WorldPosition.X;
-                float old2Y = b.WorldPosition.Y;
+                float oldWorldX = b.WorldPosition.X;
+                float oldWorldY = b.WorldPosition.Y;
                 b.WorldPosition = _lastValidWorldPos;
-                ChunkSystem.MoveBuilding(b.StructureId, old2X, old2Y, b.WorldPosition.X, b.WorldPosition.Y);
+                ChunkSystem.MoveBuilding(b.StructureId, oldWorldX, oldWorldY, b.WorldPosition.X, b.WorldPosition.Y);
                 StructureGpuChangeTracker.MarkBuildingDirty(b.StructureId);
             }
             else if (CurrentTarget is Wall w)
             {
-                float old2X = w.WorldPosition.X;
-                float old2Y = w.WorldPosition.Y;
+                float oldWorldX = w.WorldPosition.X;
+                float oldWorldY = w.WorldPosition.Y;
                 w.WorldPosition = _lastValidWorldPos;
-                ChunkSystem.MoveWall(w.StructureId, old2X, old2Y, w.WorldPosition.X, w.WorldPosition.Y);
+                ChunkSystem.MoveWall(w.StructureId, oldWorldX, oldWorldY, w.WorldPosition.X, w.WorldPosition.Y);
                 StructureGpuChangeTracker.MarkWallDirty(w.StructureId);
             }
 

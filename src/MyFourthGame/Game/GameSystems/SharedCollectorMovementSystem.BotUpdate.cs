@@ -314,7 +314,7 @@ namespace MyFourthGame.Game.GameSystems
                     // to the free hold space. Example: dt 0.02 with HP 0.5 and 0.01 space left
                     // pulls 0.02, which stays under the HP, then drops to 0.01. HP becomes 0.49
                     // and the hold is exactly full.
-                    float pullAmount = 1f * dt;
+                    float pullAmount = HARVEST_RATE * dt;
                     if (pullAmount > hp)
                         pullAmount = hp;
                     float remainingCargo = data.StarCargoCapacity[i] - data.StarCargo[i];
@@ -654,7 +654,7 @@ namespace MyFourthGame.Game.GameSystems
                 // StoreStars reports as deposited, which can be less than what was offered.
                 // Example: at dt 0.016, a hold of 10 offers 0.032 per tick and empties after about
                 // 313 ticks if everything is accepted.
-                float unloadRate = 2.0f * dt;
+                float unloadRate = UNLOAD_RATE * dt;
                 if (unloadRate > data.StarCargo[i])
                 {
                     unloadRate = data.StarCargo[i];

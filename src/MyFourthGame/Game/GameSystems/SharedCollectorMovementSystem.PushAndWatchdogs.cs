@@ -936,8 +936,7 @@ namespace MyFourthGame.Game.GameSystems
 
             // Example: current frame 3 and desired frame 12 are 9 frames apart, so the collector
             // halts and only turns this call.
-            if (frameDifference >
-                6)
+            if (frameDifference > TANK_PIVOT_THRESHOLD_FRAMES)
             {
                 data.IsTurning[botId] = true;
                 data.IsMoving[botId] = true;

@@ -218,9 +218,9 @@ namespace MyFourthGame.Game.GameSystems
                         var targetReturnPoint = Core.BuildingsList[selectedIndex].ReturnPoint;
                         targetDx = targetReturnPoint.X - x[i];
                         targetDy = targetReturnPoint.Y - y[i];
-                        // 160000 is 400 squared, so a return point within 400 world units puts the
-                        // collector in the area where its building is no longer reconsidered.
-                        targetInAssignmentArea = targetDx * targetDx + targetDy * targetDy <= 160000f;
+                        // A return point within 400 world units puts the collector in the area
+                        // where its building is no longer reconsidered.
+                        targetInAssignmentArea = targetDx * targetDx + targetDy * targetDy <= REFINERY_TARGET_LOCK_RADIUS * REFINERY_TARGET_LOCK_RADIUS;
                     }
 
                     // A collector returning to a valid building, still farther than 400 units from
