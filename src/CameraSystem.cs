@@ -798,11 +798,11 @@ public class CameraSystem
     public float ComputeMinimapScale(Size minimapSize)
     {
         // World size is taken as the tile counts times 16.
-        float worldW = TerrainSystem.WidthInTiles * 16;
-        float worldH = TerrainSystem.HeightInTiles * 16;
+        float worldW = TerrainSystem.WorldWidth;
+        float worldH = TerrainSystem.WorldHeight;
         
-        float scaleX = (float)minimapSize.Width / worldW;
-        float scaleY = (float)minimapSize.Height / worldH;
+        float scaleX = minimapSize.Width / worldW;
+        float scaleY = minimapSize.Height / worldH;
         
         // Taking the smaller ratio fits the whole world inside the minimap: a 200x100 minimap over
         // a 100x100-tile world (1600x1600) gives 0.125 and 0.0625, so the result is 0.0625.
@@ -866,8 +866,8 @@ public class CameraSystem
     {
         // 1. Convert the click on the map back into world coordinates
         float scale = ComputeMinimapScale(new Size(InputManager.MinimapBounds.Width, InputManager.MinimapBounds.Height));
-        float worldX = (float)miniPos.X / scale;
-        float worldY = (float)miniPos.Y / scale;
+        float worldX = miniPos.X / scale;
+        float worldY = miniPos.Y / scale;
         
         // 2. Create a new camera position based on the minimap click
         float viewportWidth = _lastViewportSize.Width / Camera.Zoom;
