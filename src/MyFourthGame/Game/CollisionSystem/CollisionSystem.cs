@@ -456,15 +456,15 @@ namespace MyFourthGame.Game.CollisionSystem
                     float worldCenterX = worldBounds.Left + worldBounds.Width * 0.5f;
                     float worldCenterY = worldBounds.Top + worldBounds.Height * 0.5f;
                     
-                    float collectorCenterX = obstacleBounds.Left + obstacleBounds.Width * 0.5f;
-                    float collectorCenterY = obstacleBounds.Top + obstacleBounds.Height * 0.5f;
+                    float obstacleCenterX = obstacleBounds.Left + obstacleBounds.Width * 0.5f;
+                    float obstacleCenterY = obstacleBounds.Top + obstacleBounds.Height * 0.5f;
 
-                    float overlapXO = collectorCenterX - worldCenterX;
+                    float overlapXO = obstacleCenterX - worldCenterX;
                     
                     float overlapSizeX =
                         obstacleBounds.Width / 2f + worldBounds.Width / 2f - Math.Abs(overlapXO);
 
-                    float overlapYO = collectorCenterY - worldCenterY;
+                    float overlapYO = obstacleCenterY - worldCenterY;
 
                     float overlapSizeY =
                         obstacleBounds.Height / 2f + worldBounds.Height / 2f - Math.Abs(overlapYO);
