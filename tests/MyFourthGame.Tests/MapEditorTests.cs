@@ -220,6 +220,17 @@ public class MapEditorTests(GameHarness game)
             Assert.DoesNotContain(Core.TreesList, t => t != null);
             ClickRect(InputManager.MapUndoRect);
             Assert.Equal(0, Level(400, 300));
+
+            // Grass painted over a dug tile is undone back to the dug tile, still permanent.
+            game.Click(MouseButton.Left, 800, 300);
+            ClickRect(InputManager.MapGrassBrushRect);
+            game.Click(MouseButton.Left, 800, 300);
+            game.Click(MouseButton.Right, 800, 300);
+            Assert.Equal(0, Level(800, 300));
+            ClickRect(InputManager.MapUndoRect);
+            Assert.Equal(-1, Level(800, 300));
+            (int X, int Y) dug = TileAt(800, 300);
+            Assert.True(Core.Terrain.IsTilePermanent(dug.X, dug.Y));
         });
     }
 

@@ -34,12 +34,6 @@ public static class MapBrushSystem
             return;
         }
 
-        // This runs before CaptureTile below, so the undo snapshot for this tile records it as
-        // already non-permanent.
-        Core.Terrain.ClearPermanentAndHealingForTile(
-            tileX,
-            tileY);
-
         // Tile edge in world units. Tile 3 spans world X 48 to 63.
         const int tileSize = 16;
 
@@ -56,6 +50,10 @@ public static class MapBrushSystem
         // Captured before any feature is removed, so undo restores the tile as it was before this
         // stroke.
         MapEditorUndoSystem.CaptureTile(tileX, tileY);
+
+        Core.Terrain.ClearPermanentAndHealingForTile(
+            tileX,
+            tileY);
 
         // ------------------------------------------------------------
         // Remove mountains and trees touching the painted tile

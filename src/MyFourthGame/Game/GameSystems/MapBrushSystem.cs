@@ -28,8 +28,6 @@ public static class MapBrushSystem
         if (tileX < 0 || tileY < 0 || tileX >= TerrainSystem.WidthInTiles || tileY >= TerrainSystem.HeightInTiles)
             return;
 
-        Core.Terrain.ClearPermanentAndHealingForTile(tileX, tileY);
-
         // The tile rectangle and the feature footprints below assume 16 world units per tile; tile
         // (3,2) gives the rectangle (48, 32, 16, 16).
         int tileSize = 16;
@@ -39,6 +37,7 @@ public static class MapBrushSystem
         // Captured before any change so the snapshot holds the state before the brush ran.
         // CaptureTile keeps only the first capture of a tile per action.
         MapEditorUndoSystem.CaptureTile(tileX, tileY);
+        Core.Terrain.ClearPermanentAndHealingForTile(tileX, tileY);
 
         // Clear mountains overlapping this tile
         for (int i = 0; i < Core.MountainsList.Count; i++)
