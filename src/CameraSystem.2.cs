@@ -176,7 +176,8 @@ public class CameraSystem
 
 
         // --- PLAYER MOVEMENT DETECTION ---
-        if (!playerMovedSinceMinimap)
+        // The frame that takes a minimap jump does not count: its movement came before the jump.
+        if (!playerMovedSinceMinimap && !currentIntent.HardSet)
         {
             // The 0.5-unit threshold ignores sub-pixel jitter and only counts real movement.
             if (Mathf.Abs(playerWorldPosition.X - lastPlayerPos.X) > 0.5f ||

@@ -313,8 +313,9 @@ public class CameraSystem
         );
 
         // This only flips the flag from false to true; jumps, pans and mouse edge scroll reset it.
-        // A move of more than 0.5 world units on either axis counts.
-        if (!playerMovedSinceMinimap)
+        // A move of more than 0.5 world units on either axis counts, except in the frame that takes
+        // a minimap jump: that move came before the jump.
+        if (!playerMovedSinceMinimap && !currentIntent.HardSet)
         {
             // Detect actual movement deltas (use MathF.Abs when comparing to avoid sign issues)
             if (MathF.Abs(playerWorldPosition.X - lastPlayerPos.X) > 0.5f ||

@@ -399,6 +399,18 @@ public class RtsPlayTests(GameHarness game)
         Assert.Equal(60 / scale - w / 2f, Core.Camera.Position.X, 0);
         Assert.Equal(90 / scale - h / 2f, Core.Camera.Position.Y, 0);
         Assert.False(Core.MinimapOverrideActive);
+
+        // A jump taken in the tank's last frame of driving holds until the tank drives again.
+        game.KeyDown(Keys.Right);
+        game.Step(5);
+        MoveCursor(mini.X + 40, mini.Y + 60);
+        Mouse("MouseDown", MouseButton.Left);
+        game.Step();
+        game.KeyUp(Keys.Right);
+        Mouse("MouseUp", MouseButton.Left);
+        game.Step(60);
+        Assert.Equal(40 / scale - w / 2f, Core.Camera.Position.X, 0);
+        Assert.Equal(60 / scale - h / 2f, Core.Camera.Position.Y, 0);
     }
 
     [Fact]
