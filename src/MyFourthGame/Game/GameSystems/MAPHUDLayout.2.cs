@@ -49,9 +49,8 @@ public static class MAPHUDLayout
     }
 
     /// <summary>
-    /// Spans from the tools panel to the minimap. The +53 makes it overlap under the minimap by
-    /// 45px, because 53 minus Padding is 45. On a 1920-wide viewport this gives x=216 and
-    /// width=1699.
+    /// Spans from the tools panel to one Padding before the minimap. On a 1920-wide viewport this
+    /// gives x=216 and width=1432.
     /// </summary>
     public static Rectangle BuildGridRect(Size viewport)
     {
@@ -60,7 +59,7 @@ public static class MAPHUDLayout
         Rectangle unit = UnitInfoRect(viewport);
 
         int x = unit.Right + Padding;
-        int width = (minimap.X - Padding) - x + 53;
+        int width = (minimap.X - Padding) - x;
 
         return new Rectangle(
             x,
